@@ -1,0 +1,209 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.Threading;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+
+internal enum BtnKind { Primary, Secondary, Close, Minimize }
+
+internal partial class MainForm : Form {
+
+    private sealed class StableChannelFix {
+        public MainForm.ba Owner;
+        public string ini;
+        public StableChannelFix() {}
+        public string Run() {
+            // Refuses while the client runs, before the backup or any write happens.
+            if (RedMRunningNow()) return "ferme RedM d'abord.";
+            // The backup is taken before rewriting, and overwrites any previous backup, so only
+            // the state just before the last run is kept.
+            File.Copy(ini, ini + ".sauvegarde", true);
+            string[] lines = File.ReadAllLines(ini)
+                .Select(l => l.StartsWith("UpdateChannel=", StringComparison.OrdinalIgnoreCase) ? "UpdateChannel=production" : l)
+                .ToArray();
+            File.WriteAllLines(ini, lines);
+            return "canal stable activé (sauvegarde : CitizenFX.ini.sauvegarde).";
+        }
+    }
+
+    private sealed class LogCleanupFix {
+        public MainForm.ba Owner;
+        public string logs;
+        public string crashes;
+        public LogCleanupFix() {}
+        public string Run() {
+            long total = 0;
+            foreach (string dir in new[] { logs, crashes }) if (dir != null && Directory.Exists(dir)) {
+                // Size is measured before deletion, so the total reports what was there, not what
+                // was actually removed when some files fail to delete.
+                total += DirSize(dir);
+                // A failing delete in one folder is swallowed so the other folder is still
+                // cleaned.
+                try { DeleteContents(dir); } catch { }
+            }
+            return Theme.Fmt(total) + " libérés.";
+        }
+    }
+
+    private sealed class OpenPageFix {
+        public MainForm.ba Owner;
+        public string url;
+        public OpenPageFix() {}
+        public string Run() {
+            try { Process.Start(url); return "page ouverte dans ton navigateur."; }
+            catch { return "impossible d'ouvrir la page."; }
+        }
+    }
+
+    private sealed class FixRunner {
+        public MainForm Form;
+        public List<FixAction> selected;
+        public bool quiet;
+        public FixRunner() {}
+        public void Run() {
+            var results = new FixResults();
+            results.Runner = this;
+            results.lines = new List<string>();
+            foreach (FixAction f in selected) {
+                string line;
+                // A throwing fix becomes a failure line instead of stopping the remaining fixes.
+                try { line = f.Run(); } catch (Exception ex) { line = "échec, " + ex.Message; }
+                results.lines.Add("• " + f.Title + " : " + line);
+            }
+            // BeginInvoke needs a window handle, so this blocks until the form has one.
+            Form.WaitHandleCreated();
+            try { Form.BeginInvoke(new Action(results.Apply)); } catch { }
+        }
+
+        internal sealed class FixResults {
+            public MainForm.FixRunner Runner;
+            public List<string> lines;
+            public FixResults() {}
+            public void Apply() {
+                Runner.Form.busy = false;
+                Runner.Form.Reload(false);
+                Runner.Form.RunDiagnostic();
+                // Quiet mode shows only the last result, minus its bullet prefix; with no fixes
+                // selected it shows a generic done message.
+                if (Runner.quiet) Runner.Form.SetStatus(lines.Count > 0 ? lines[lines.Count - 1].TrimStart('•', ' ') : "Terminé.", Theme.Green);
+                else { Runner.Form.SetStatus("Corrections terminées.", Theme.Green); Msg.Show(Runner.Form, string.Join("\n", lines.ToArray()) + "\n\nLe diagnostic a été relancé.", "Correction automatique", MessageBoxButtons.OK, MessageBoxIcon.Information); }
+            }
+        }
+    }
+
+    private sealed class CrashWatch {
+        public string path;
+        public string logs;
+        public string gamePath;
+        public MainForm Form;
+        public CrashWatch() {}
+        public void Run() {
+            var result = new CrashResult();
+            result.Watch = this;
+            // Waits eight seconds after the crash before reading the report and logs.
+            Thread.Sleep(8000);
+            result.r = null;
+            try {
+                string injInfo;
+                FindInjectors(gamePath, out injInfo);
+                // Sets a shared static flag on the analyzer before analyzing; concurrent watches
+                // would overwrite each other's value.
+                CrashAnalyzer.ReShade = injInfo == "ReShade";
+                result.r = CrashAnalyzer.Analyze(path, logs);
+            } catch { /* crash analysis must never take the app down */ }
+            Form.WaitHandleCreated();
+            // If posting to the UI fails, the busy flag is cleared here, since Notify will never
+            // run to clear it.
+            try { Form.BeginInvoke(new Action(result.Notify)); } catch { Form.crashBusy = false; }
+        }
+
+        internal sealed class CrashResult {
+            public MainForm.CrashWatch Watch;
+            public CrashReport r;
+            public CrashResult() {}
+            public void Notify() {
+                Watch.Form.crashBusy = false;
+                // No report means analysis failed or found nothing; the busy flag is still cleared
+                // first so another watch can start.
+                if (r == null) return;
+                Watch.Form.crashNotified = true;
+                Watch.Form.tray.Visible = true;
+                Watch.Form.tray.ShowBalloonTip(10000, L.T("RedM a planté"), L.T("Cause probable : " + r.Cause + ". Clique pour corriger."), ToolTipIcon.Warning);
+            }
+        }
+    }
+
+    private sealed class WingMirror {
+        public float cx;
+        public float cy;
+        public float s;
+        public float flap;
+        public WingMirror() {}
+        /// <summary>
+        /// Mirrors a point around cx; flap scales only the vertical offset, so 0 collapses the
+        /// shape onto cy and negative values flip it.
+        /// </summary>
+        public PointF Left(PointF p) { return new PointF(cx - p.X * s, cy + p.Y * s * flap); }
+        public PointF Right(PointF p) { return new PointF(cx + p.X * s, cy + p.Y * s * flap); }
+    }
+
+    private sealed class HitTargets {
+        public List<KeyValuePair<Rectangle, Action>> Targets;
+        public MainForm Form;
+        public HitTargets() {}
+        public void Add(Rectangle r, Action a) { Targets.Add(new KeyValuePair<Rectangle, Action>(r, a)); }
+    }
+
+    private sealed class DatePick {
+        public MainForm.HitTargets Hits;
+        public DateTime d2;
+        public DatePick() {}
+        public void Apply() {
+            Hits.Form.plan.StartDate = d2;
+            // Picking a date outside the shown month moves the calendar to that month's first day.
+            if (d2.Month != Hits.Form.calMonth.Month || d2.Year != Hits.Form.calMonth.Year) Hits.Form.calMonth = new DateTime(d2.Year, d2.Month, 1);
+            Hits.Form.PlanChanged();
+        }
+    }
+
+    private sealed class TimePick {
+        public MainForm.HitTargets Hits;
+        public string p;
+        public TimePick() {}
+        public void Apply() {
+            // Expects p as "HH:mm", with hours in the first two characters and minutes at index 3.
+            Hits.Form.plan.Hour = int.Parse(p.Substring(0, 2)); Hits.Form.plan.Minute = int.Parse(p.Substring(3, 2)); Hits.Form.PlanChanged();
+        }
+    }
+
+    private sealed class RecurrencePick {
+        public MainForm.HitTargets Hits;
+        public int k;
+        public RecurrencePick() {}
+        public void Apply() {
+            // Switching into recurrence 1 from another kind resets the interval to 1.
+            if (k == 1 && Hits.Form.plan.Rec != 1) Hits.Form.plan.Every = 1;
+            Hits.Form.plan.Rec = k; Hits.Form.PlanChanged();
+        }
+    }
+
+    private sealed class DayToggle {
+        public MainForm.HitTargets Hits;
+        public int bit;
+        public DayToggle() {}
+        public void Apply() {
+            int w = Hits.Form.plan.Days ^ bit;
+            // Refuses to clear the last selected day, so at least one day bit always stays set.
+            if (w == 0) return;
+            Hits.Form.plan.Days = w; Hits.Form.PlanChanged();
+        }
+    }
+
+}
