@@ -209,6 +209,8 @@ internal partial class MainForm : Form
                 busy = false;
                 if (failed.Count == 0)
                 {
+                    Program.LastClean = DateTime.Now;
+                    Program.AddHistory(freed, "Manuel");
                     // Launching is allowed over a running game here, because it was closed above
                     // after the user agreed.
                     if (thenPlay) { bool ok; string reached = LaunchCore(server, true, out ok); SetStatus(freed.Fmt() + " libéré. " + reached, Theme.Green); }
@@ -292,6 +294,8 @@ internal partial class MainForm : Form
         var cacheItems = list.Items.Where(x => !x.ContentsOnly).ToList();
         var th = new Thread(() =>
         {
+            // The analysis is refreshed first, so the fixes offered match the install as it is now.
+            BuildDiagnostic(exe, running, DirSize(Path.Combine(dataPath, "cache")));
             var fixes = BuildFixes();
             Invoke(new Action(delegate
             {
@@ -333,6 +337,7 @@ internal partial class MainForm : Form
             if (d.ShowDialog(this) == DialogResult.OK)
             {
                 favs.Add(new Fav { Name = d.ServerName, Addr = d.ServerAddr });
+                srv[d.ServerAddr] = new SrvStatus();
                 Program.SaveFavs(favs);
                 RefreshServers();
                 Invalidate();
@@ -345,6 +350,7 @@ internal partial class MainForm : Form
         // current list.
         if (i < 0 || i >= favs.Count) return;
         if (Msg.Show(this, "Retirer " + favs[i].Name + " de la liste ?", "Mes serveurs", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+        srv.Remove(favs[i].Addr);
         favs.RemoveAt(i);
         Program.SaveFavs(favs);
         Invalidate();
@@ -364,7 +370,7 @@ internal partial class MainForm : Form
             try
             {
                 if (code.Success)
-                    data = Program.Dig(Program.ParseJson(Program.Http("https://frontend.cfx-services.net/api/servers/single/" + code.Groups[1].Value, 6000)), "Data");
+                    data = Program.Dig(Program.ParseJson(Program.Http(Program.CfxApi + code.Groups[1].Value, 6000)), "Data");
                 else
                     data = Program.ParseJson(Program.Http("http://" + addr + "/dynamic.json", 4000));
             }
@@ -404,6 +410,8 @@ internal partial class MainForm : Form
             foreach (var f in snapshot)
             {
                 SrvStatus s = QueryServer(f.Addr);
+                // Feeds the 24-hour chart; the store keeps one point every 5 minutes at most.
+                if (s.State == "online") Program.SavePlayers(f.Addr, s.Clients);
                 if (IsDisposed) return;
                 Invoke(new Action(() =>
                 {

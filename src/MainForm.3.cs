@@ -284,7 +284,7 @@ internal partial class MainForm : Form
         {
             // Sizing the cache walks the whole folder, so it runs on the worker thread and not in
             // the paint or click path.
-            long cache = Theme.DirSize(Path.Combine(dataPath, "cache"));
+            long cache = DirSize(Path.Combine(dataPath, "cache"));
             List<DiagItem> r = BuildDiagnostic(exe, running, cache);
             if (!WaitHandleCreated()) { diagBusy = false; return; }
             BeginInvoke(new Action(delegate
@@ -294,7 +294,12 @@ internal partial class MainForm : Form
                 diag.AddRange(r);
                 diagScroll = 0f;
                 diagBusy = false;
-                if (screen == "diag") Invalidate(new Rectangle(0, 0, ClientSize.Width, ClientSize.Height));
+                if (page != 4) return;
+                Invalidate(new Rectangle(0, 0, ClientSize.Width, ClientSize.Height));
+                // A finished analysis on the page may ask about ReShade, then opens the fixes when a
+                // crash alert asked for them.
+                MaybeAskReShade();
+                if (openFixAfterDiag) { openFixAfterDiag = false; FixClicked(); }
             }));
         }) { IsBackground = true }.Start();
     }

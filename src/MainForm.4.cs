@@ -107,15 +107,7 @@ partial class MainForm : Form
         {
             string ini = f.IniPath;
             L.Add(new FixAction { Title = "Passer RedM sur le canal stable", Detail = "Le canal " + f.Channel + " est plus récent mais parfois instable. RedM retéléchargera ses fichiers au prochain lancement.",
-                Default = false, Run = delegate
-                {
-                    // A Game section is created if absent so the keys below have a section to
-                    // belong to when the file is written back.
-                    Dictionary<string, string> d = Ini.ReadSections(ini); if (!d.ContainsKey("Game")) d["Game"] = "^";
-                    d["Game-updateChannel"] = "^"; d["Game-releaseType"] = "^"; d["Game-port"] = "^";
-                    try { Ini.WriteSections(ini, d); } catch { return "écriture échouée."; }
-                    return "canal stable activé.";
-                } });
+                Default = false, Run = new StableChannelFix { Owner = this, ini = ini }.Run });
         }
 
         // Targets are captured when the list is built, so the cache fix deletes what was checked
@@ -133,23 +125,7 @@ partial class MainForm : Form
             string logs = LogsDir();
             string crashes = CrashDir();
             L.Add(new FixAction { Title = "Libérer de la place", Detail = "Vide les journaux et les rapports de plantage. Tu perds l'historique des plantages utilisé par le diagnostic.",
-                Default = f.DiskLevel >= 2, Run = delegate
-                {
-                    long got = 0;
-                    string[] dirs = { logs, crashes };
-                    foreach (string dir in dirs)
-                    {
-                        if (!Directory.Exists(dir)) continue;
-                        foreach (string file in Directory.GetFiles(dir))
-                        {
-                            // The length is read before deleting; a file that is locked or fails
-                            // is skipped and not counted.
-                            try { got += new FileInfo(file).Length; File.Delete(file); }
-                            catch { }
-                        }
-                    }
-                    return "Tu as libéré " + Theme.Fmt(got) + ".";
-                } });
+                Default = f.DiskLevel >= 2, Run = new LogCleanupFix { Owner = this, logs = logs, crashes = crashes }.Run });
         }
 
         string crashCause = f.LastCrash != null ? f.LastCrash.Cause : null;
@@ -183,32 +159,7 @@ partial class MainForm : Form
         busy = true; UpdateButton(); SetStatus("Correction en cours...", Theme.Accent);
         // Fixes run on a background thread so the form stays responsive; a fix that must touch
         // controls marshals itself back through Invoke, as the folder-detection fix does.
-        new Thread(() =>
-        {
-            List<string> notes = new List<string>();
-            // Each fix runs in its own try, so one that throws records "en échec." and the
-            // remaining selected fixes still run; notes keep the same order as selected.
-            foreach (FixAction f in selected) { try { notes.Add(f.Run()); } catch { notes.Add("en échec."); } }
-            try
-            {
-                // BeginInvoke throws if the form's handle is gone, for example when the window
-                // closed during the fixes; the outer catch drops the result instead of crashing
-                // the background thread.
-                BeginInvoke((MethodInvoker)delegate
-                {
-                    // busy is cleared on the UI thread before RunDiagnostic, so the new analysis
-                    // and the button state see the finished fix and not a stale busy flag.
-                    busy = false;
-                    UpdateButton();
-                    SetStatus("Correction faite. Nouvelle analyse...", Theme.Green);
-                    // The diagnostic is rerun after every batch, so facts and the proposed fixes
-                    // reflect what the fixes just changed.
-                    RunDiagnostic();
-                    if (!quiet) Msg.Show(this, "Correction faite :\n\n- " + string.Join("\n- ", notes.ToArray()), "Correction automatique", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                });
-            }
-            catch { }
-        }) { IsBackground = true }.Start();
+        new Thread(new FixRunner { Form = this, selected = selected, quiet = quiet }.Run) { IsBackground = true }.Start();
     }
 
     static bool DeleteToRecycle(string path)
@@ -243,12 +194,7 @@ partial class MainForm : Form
         string path = f.FullName;
         string logs = LogsDir();
         string gp = ReadIni().ContainsKey("IVPath") ? ReadIni()["IVPath"] : null;
-        new Thread(() =>
-        {
-            CrashReport r = CrashAnalyzer.Read(path, logs, gp);
-            try { BeginInvoke((MethodInvoker)delegate { crashBusy = false; ShowCrash(r); }); }
-            catch { crashBusy = false; }
-        }) { IsBackground = true }.Start();
+        new Thread(new CrashWatch { path = path, logs = logs, gamePath = gp, Form = this }.Run) { IsBackground = true }.Start();
     }
 
     void ToggleCrashAlerts()
@@ -498,8 +444,9 @@ partial class MainForm : Form
         {
             // flap scales only the vertical coordinates, so values below 1 flatten the wings; the
             // second wing mirrors the first about cx.
-            g.FillPolygon(b, wing.Select(p => new PointF(cx + p.X * s, cy + p.Y * s * flap)).ToArray());
-            g.FillPolygon(b, wing.Select(p => new PointF(cx - p.X * s, cy + p.Y * s * flap)).ToArray());
+            var m = new WingMirror { cx = cx, cy = cy, s = s, flap = flap };
+            g.FillPolygon(b, wing.Select(m.Right).ToArray());
+            g.FillPolygon(b, wing.Select(m.Left).ToArray());
             g.FillEllipse(b, cx - 2.5f * s, cy - 3.5f * s, 5 * s, 8 * s);
             g.FillPolygon(b, new[] { new PointF(cx - 2 * s, cy - 3 * s), new PointF(cx - 1.2f * s, cy - 6 * s), new PointF(cx, cy - 3.5f * s) });
             g.FillPolygon(b, new[] { new PointF(cx + 2 * s, cy - 3 * s), new PointF(cx + 1.2f * s, cy - 6 * s), new PointF(cx, cy - 3.5f * s) });

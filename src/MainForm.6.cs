@@ -284,7 +284,8 @@ internal partial class MainForm : Form
     private List<KeyValuePair<Rectangle, Action>> PlanTargets()
     {
         var t = new List<KeyValuePair<Rectangle, Action>>();
-        Action<Rectangle, Action> add = (r, a) => t.Add(new KeyValuePair<Rectangle, Action>(r, a));
+        var hits = new HitTargets { Targets = t, Form = this };
+        Action<Rectangle, Action> add = hits.Add;
         DateTime thisMonth = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
         // Navigation is bounded from this month up to 24 months ahead; the arrow's target is only
         // added while a step in that direction stays inside the range.
@@ -306,7 +307,7 @@ internal partial class MainForm : Form
                 if (d < DateTime.Today) continue;
                 // d is declared inside the loop body, so each lambda captures its own date rather
                 // than the last one.
-                add(DayCell(row, col), () => { plan.StartDate = d; PlanChanged(); });
+                add(DayCell(row, col), new DatePick { Hits = hits, d2 = d }.Apply);
             }
         // Top strip of the hour block steps up, bottom strip steps down; +23 mod 24 is a decrement
         // that wraps 0 to 23 without going negative.
@@ -321,14 +322,14 @@ internal partial class MainForm : Form
             // Copied into a local so each chip's lambda keeps its own preset instead of the loop
             // variable.
             string p = Presets[i];
-            add(ChipRect(i), () => LoadPreset(p));
+            add(ChipRect(i), new TimePick { Hits = hits, p = p }.Apply);
         }
         for (int i = 0; i < 4; i++)
         {
             // Local copy of i for the same reason: the lambda would otherwise see the final loop
             // value 4.
             int k = i;
-            add(PillRect(i), () => { plan.Rec = k; PlanChanged(); });
+            add(PillRect(i), new RecurrencePick { Hits = hits, k = k }.Apply);
         }
         // Interval buttons and weekday chips only exist as targets for their own recurrence mode,
         // so clicks there do nothing in the other modes.
@@ -345,7 +346,7 @@ internal partial class MainForm : Form
                 // Each weekday is one bit of plan.Days, bit 0 for the first chip; XOR toggles it,
                 // so tapping twice restores the previous mask.
                 int bit = 1 << i;
-                add(WeekChip(i), () => { plan.Days = plan.Days ^ bit; PlanChanged(); });
+                add(WeekChip(i), new DayToggle { Hits = hits, bit = bit }.Apply);
             }
         add(SwitchRect, () => ToggleSchedule());
         return t;

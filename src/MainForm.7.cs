@@ -386,7 +386,7 @@ internal partial class MainForm : Form
             if (baseCache != null) baseCache.Dispose();
             // The format has no alpha because PaintScene clears the whole surface with Theme.Bg,
             // so every pixel is opaque anyway.
-            baseCache = new Bitmap(Width, Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+            baseCache = new Bitmap(Width, Height, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
             baseDirty = true;
         }
         if (baseDirty)

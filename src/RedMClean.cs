@@ -16,7 +16,7 @@ internal enum BtnKind { Primary, Secondary, Close, Minimize }
 internal partial class MainForm : Form {
 
     private sealed class StableChannelFix {
-        public MainForm.ba Owner;
+        public MainForm Owner;
         public string ini;
         public StableChannelFix() {}
         public string Run() {
@@ -34,7 +34,7 @@ internal partial class MainForm : Form {
     }
 
     private sealed class LogCleanupFix {
-        public MainForm.ba Owner;
+        public MainForm Owner;
         public string logs;
         public string crashes;
         public LogCleanupFix() {}
@@ -53,7 +53,7 @@ internal partial class MainForm : Form {
     }
 
     private sealed class OpenPageFix {
-        public MainForm.ba Owner;
+        public MainForm Owner;
         public string url;
         public OpenPageFix() {}
         public string Run() {
