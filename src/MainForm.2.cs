@@ -207,6 +207,9 @@ internal partial class MainForm : Form
             Invoke(new Action(delegate
             {
                 busy = false;
+                // Reloads with sizes so the list matches the disk after deletion; first, since the
+                // reload sets its own status, which would hide the result below.
+                Reload(true);
                 if (failed.Count == 0)
                 {
                     Program.LastClean = DateTime.Now;
@@ -217,8 +220,6 @@ internal partial class MainForm : Form
                     else { SetStatus(freed.Fmt() + " libéré. Le cache de RedM est propre.", Theme.Green); }
                 }
                 else SetStatus("Terminé, mais " + failed.Count + " dossier(s) n'ont pas pu être supprimés.", Theme.Bad);
-                // Reloads with sizes so the list matches the disk after deletion.
-                Reload(true);
             }));
         });
         th.IsBackground = true;

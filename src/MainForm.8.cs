@@ -206,9 +206,9 @@ internal partial class MainForm : Form
         BeginInvoke(new Action(delegate
         {
             busy = false;
+            Reload(true);
             if (failed == 0) SetStatus(source + " : " + freed.Fmt() + " libéré.", Theme.Green);
             else SetStatus("Terminé, mais " + failed + " dossier(s) n'ont pas pu être supprimés.", Theme.Bad);
-            Reload(true);
         }));
     }
 

@@ -24,7 +24,7 @@ sealed class App : IDisposable
     static readonly Control ui;
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
-    public readonly MainForm Form;
+    public MainForm Form;
     public string Top { get { return Path.Combine(Home, ".local/share/RedM"); } }
     public string AppDir { get { return Path.Combine(Top, "RedM.app"); } }
     public string Data { get { return Path.Combine(AppDir, "data"); } }
@@ -81,14 +81,27 @@ sealed class App : IDisposable
         Directory.CreateDirectory(Path.Combine(AppDir, "crashes"));
         File.Copy(Path.Combine(Root, "stubs/RedM.exe"), Path.Combine(Top, "RedM.exe"));
         if (before != null) before(this);
+        Open();
+    }
+
+    void Open()
+    {
         Form = Ui(() => { MainForm f = new MainForm(); f.Show(); return f; });
         WaitFor(() => Ui(() => Get<FolderList>("list").Items.All(x => x.SizeKnown)));
     }
 
-    public void Dispose()
+    void Close()
     {
         Ui(() => { Set("quitting", true); Form.Close(); Form.Dispose(); return 0; });
         foreach (Form f in Ui(() => Application.OpenForms.Cast<Form>().ToList())) Ui(() => { f.Dispose(); return 0; });
+    }
+
+    /// <summary>Quits and starts the program again on the same home.</summary>
+    public void Restart() { Close(); Open(); }
+
+    public void Dispose()
+    {
+        Close();
         KillRedM();
     }
 
@@ -143,7 +156,8 @@ sealed class App : IDisposable
     public Form Dialog(string caption)
     {
         Form d = null;
-        WaitFor(() => (d = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != Form && f.Visible && f.Text == caption))) != null);
+        WaitFor(() => (d = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != Form && f.Visible && f.Text == caption))) != null,
+            what: () => "no " + caption + " among " + string.Join(", ", Ui(() => Application.OpenForms.Cast<Form>().Select(f => f.Text).ToArray())));
         return d;
     }
 
@@ -158,27 +172,46 @@ sealed class App : IDisposable
     public void Answer(string caption, string button)
     {
         Form d = Dialog(caption);
-        Ui(() => { d.Controls.OfType<Button>().First(b => b.Text == button).PerformClick(); return 0; });
-        WaitFor(() => Ui(() => !d.Visible));
+        // The click is repeated until the dialog is gone: one made while it is still opening is lost.
+        WaitFor(() => Ui(() =>
+        {
+            if (!d.Visible) return true;
+            d.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
+            return false;
+        }));
     }
 
     public string Status { get { return Get<string>("statusText"); } }
 
-    public static void WaitFor(Func<bool> cond, int ms = 20000)
+    public static void WaitFor(Func<bool> cond, int ms = 20000, Func<string> what = null)
     {
         Stopwatch w = Stopwatch.StartNew();
         while (!cond())
         {
-            Assert.True(w.ElapsedMilliseconds < ms, "timed out");
+            Assert.True(w.ElapsedMilliseconds < ms, "timed out" + (what != null ? ": " + what() : ""));
             Thread.Sleep(100);
         }
     }
 
-    public static bool RedMRunning { get { return Process.GetProcessesByName("RedM").Any(); } }
+    static Process[] RedMProcesses()
+    {
+        return Process.GetProcesses().Where(p => { try { return p.ProcessName.StartsWith("RedM", StringComparison.OrdinalIgnoreCase) && !p.ProcessName.StartsWith("RedMClean", StringComparison.OrdinalIgnoreCase); } catch { return false; } }).ToArray();
+    }
+
+    public static bool RedMRunning { get { return RedMProcesses().Any(); } }
 
     public void StartRedM() { Process.Start(Path.Combine(Top, "RedM.exe")); WaitFor(() => RedMRunning); }
 
-    public static void KillRedM() { foreach (Process p in Process.GetProcessesByName("RedM")) { try { p.Kill(); p.WaitForExit(); } catch { } } }
+    /// <summary>Kills every RedM stand-in, those still being started included.</summary>
+    public static void KillRedM()
+    {
+        Thread.Sleep(300);
+        WaitFor(() =>
+        {
+            foreach (Process p in RedMProcesses()) { try { p.Kill(); p.WaitForExit(); } catch { } }
+            return !RedMRunning;
+        }, what: () => string.Join(",", Native.ProcessNames().Where(n => n.StartsWith("redm"))));
+    }
 
     /// <summary>Tells the site stand-in a server's player count (key: port or join code).</summary>
     public static void Players(string key, string query) { new WebClient().DownloadString(Site + "_set?key=" + key + "&" + query); }
