@@ -12,10 +12,11 @@ internal sealed class RowItem
     public bool SizeKnown, Checked, ContentsOnly;
 }
 
-/// <summary>Un serveur favori.</summary>
+/// <summary>Un serveur favori (des propriétés, pour le JSON des réglages).</summary>
 internal sealed class Fav
 {
-    public string Name, Addr;
+    public string Name { get; set; }
+    public string Addr { get; set; }
 }
 
 /// <summary>Statut d'un serveur : State reste null tant qu'il n'a pas été interrogé.</summary>

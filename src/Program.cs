@@ -63,9 +63,7 @@ internal static class Program
                 if (store == null) store = new Dictionary<string, object>();
             }
             object v;
-            if (!store.TryGetValue(key, out v) || v == null) return def;
-            if (v is T) return (T)v;
-            try { return json.ConvertToType<T>(v); } catch { return def; }
+            return store.TryGetValue(key, out v) && v is T ? (T)v : def;
         }
     }
 
@@ -159,7 +157,10 @@ internal static class Program
     internal static void ClearHistory() { Put("history", null); }
 
     // ---------------- Serveurs
-    internal static List<Fav> LoadFavs() { return Get<List<Fav>>("favs", null) ?? new List<Fav>(); }
+    internal static List<Fav> LoadFavs()
+    {
+        return Get("favs", new object[0]).OfType<Dictionary<string, object>>().Select(d => new Fav { Name = Convert.ToString(d["Name"]), Addr = Convert.ToString(d["Addr"]) }).ToList();
+    }
     internal static void SaveFavs(List<Fav> favs) { Put("favs", favs); }
 
     /// <summary>Garde le nombre de joueurs d'un serveur, un point toutes les 5 minutes au plus, sur 24 heures.</summary>

@@ -43,10 +43,7 @@ sealed class App : IDisposable
         if (Home != "/tmp/redmclean-tests/home") throw new InvalidOperationException("the tests run in a home of their own: dotnet test uses tests/test.runsettings");
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs/bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
         Environment.SetEnvironmentVariable("STUB_LOG", Home);
-        TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        int port = FreePort();
         Site = "http://127.0.0.1:" + port + "/";
         Directory.CreateDirectory(SiteDir);
         Process site = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Root, "stubs/site.py") + "\" --port " + port + " --root /tmp/redmclean-tests/site") { UseShellExecute = false });
@@ -63,6 +60,23 @@ sealed class App : IDisposable
     }
 
     public static string SiteDir { get { return "/tmp/redmclean-tests/site"; } }
+
+    public static int FreePort()
+    {
+        TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    /// <summary>A game server of the stand-in on a port of its own, with this many players.</summary>
+    public static string GameServer(int clients, int max)
+    {
+        int port = FreePort();
+        Players(port.ToString(), "clients=" + clients + "&max=" + max);
+        return "127.0.0.1:" + port;
+    }
 
     /// <summary>A fresh home with a stand-in RedM install, then the window as the program opens it.</summary>
     public App(Action<App> before = null)
