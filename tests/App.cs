@@ -106,6 +106,8 @@ sealed class App : IDisposable
 
     void Close()
     {
+        // The form's timers would go on ticking after it is gone, and act on the next test's files.
+        foreach (string t in new[] { "watchTimer", "netTimer", "animTimer" }) Ui(() => { System.Windows.Forms.Timer timer = Get<System.Windows.Forms.Timer>(t); if (timer != null) timer.Stop(); return 0; });
         Ui(() => { Set("quitting", true); Form.Close(); Form.Dispose(); return 0; });
         foreach (Form f in Ui(() => Application.OpenForms.Cast<Form>().ToList())) Ui(() => { f.Dispose(); return 0; });
     }
