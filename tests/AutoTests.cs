@@ -100,7 +100,8 @@ public class AutoTests
     [Fact]
     public void StartWithWindowsWritesTheRunKeyFromThePageAndTheTrayMenu()
     {
-        using (App app = new App())
+        // Mono keeps its registry in ~/.mono, which the tests' home keeps between runs.
+        using (App app = new App(a => Program.RemoveStartup()))
         {
             Func<object> value = () => { using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) return k == null ? null : k.GetValue("RedMClean"); };
             app.Page(2);
