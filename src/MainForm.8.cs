@@ -116,10 +116,10 @@ internal partial class MainForm : Form
         btnReady = Btn("Prêt à jouer", BtnKind.Primary, new Rectangle(X0, 208, 208, 44), delegate { ReadyToPlay(); });
         btnLaunch = Btn("Lancer RedM", BtnKind.Secondary, new Rectangle(X0 + 218, 208, 208, 44), delegate { LaunchRedM(); });
         btnLaunchClean = Btn("Vider puis lancer", BtnKind.Secondary, new Rectangle(X0 + 436, 208, 208, 44), delegate { Clear(true); });
-        btnDiagFix = Btn("Corriger automatiquement", BtnKind.Primary, new Rectangle(X0, 614, 220, 38), delegate { FixClicked(); });
-        btnDiagRefresh = Btn("Relancer l'analyse", BtnKind.Secondary, new Rectangle(X0 + 228, 614, 136, 38), delegate { RunDiagnostic(); });
-        btnDiagCopy = Btn("Copier le rapport", BtnKind.Secondary, new Rectangle(X0 + 372, 614, 132, 38), delegate { CopyReport(); });
-        btnDiagCrash = Btn("Pourquoi ça plante ?", BtnKind.Secondary, new Rectangle(X0 + 512, 614, 132, 38),
+        btnDiagFix = Btn("Corriger automatiquement", BtnKind.Primary, new Rectangle(X0, 614, 190, 38), delegate { FixClicked(); });
+        btnDiagRefresh = Btn("Relancer l'analyse", BtnKind.Secondary, new Rectangle(X0 + 198, 614, 142, 38), delegate { RunDiagnostic(); });
+        btnDiagCopy = Btn("Copier le rapport", BtnKind.Secondary, new Rectangle(X0 + 348, 614, 134, 38), delegate { CopyReport(); });
+        btnDiagCrash = Btn("Pourquoi ça plante ?", BtnKind.Secondary, new Rectangle(X0 + 490, 614, 154, 38),
             delegate { Msg.Show(this, ExplainCrashes(), "Pourquoi RedM plante", MessageBoxButtons.OK, MessageBoxIcon.Information); });
         btnBrowse = Btn("Parcourir", BtnKind.Secondary, new Rectangle(270, 180, 120, 36), DoBrowse);
         btnDetect = Btn("Détecter", BtnKind.Secondary, new Rectangle(400, 180, 120, 36), DoForget);

@@ -461,6 +461,8 @@ internal partial class MainForm : Form
     {
         L.Set(fr);
         RelabelTray();
+        // The clean button's text holds a size, written in the units of the language.
+        UpdateButton();
         RefreshSettings();
         Invalidate(true);
     }
