@@ -13,7 +13,7 @@ internal static class L
     public static bool Fr = Program.French;
     public static CultureInfo Culture { get { return CultureInfo.GetCultureInfo(Fr ? "fr-FR" : "en-GB"); } }
     public static string DateShort { get { return Fr ? "d MMMM 'à' HH:mm" : "d MMMM 'at' HH:mm"; } }
-    public static string DateFull { get { return Fr ? "ddd d MMM yyyy, HH:mm" : "ddd d MMM yyyy, HH:mm"; } }
+    public const string DateFull = "ddd d MMM yyyy, HH:mm";
     public static string DateLong { get { return Fr ? "dddd d MMMM 'à' HH:mm" : "dddd d MMMM 'at' HH:mm"; } }
 
     static readonly Dictionary<string, string> done = new Dictionary<string, string>();

@@ -266,7 +266,7 @@ internal partial class MainForm : Form
     /// <summary>Lit version.json sur le site : version, url de l'exe, sha256 et page facultative.</summary>
     void RunUpdateCheck(bool manual)
     {
-        string version = null, exe = null, sha = null, page = null, status;
+        string version = null, exe = null, sha = null, pageUrl = null, status;
         try
         {
             object v = Program.ParseJson(Program.Http(Program.SiteUrl + "version.json?t=" + DateTime.UtcNow.Ticks, 6000));
@@ -277,7 +277,7 @@ internal partial class MainForm : Form
                 exe = Convert.ToString(Program.Dig(v, "url"));
                 if (exe.Length > 0 && !exe.StartsWith("http")) exe = Program.SiteUrl + exe.TrimStart('/');
                 sha = Convert.ToString(Program.Dig(v, "sha256"));
-                page = Convert.ToString(Program.Dig(v, "page"));
+                pageUrl = Convert.ToString(Program.Dig(v, "page"));
                 status = "La version " + version + " est disponible.";
             }
             else { version = null; status = manual ? "Tu as déjà la dernière version." : ""; }
@@ -289,7 +289,7 @@ internal partial class MainForm : Form
             if (version != null)
             {
                 updateVersion = version; updateExeUrl = exe; updateSha = sha;
-                updateUrl = page.Length > 0 ? page : Program.SiteUrl;
+                updateUrl = pageUrl.Length > 0 ? pageUrl : Program.SiteUrl;
                 btnCheck.Text = "Installer la version " + version;
             }
             updateStatus = status;
