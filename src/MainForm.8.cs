@@ -65,8 +65,8 @@ internal partial class MainForm : Form
     Rectangle BannerClose { get { Rectangle r = BannerRect; return new Rectangle(r.Right - 40, r.Y + 7, 28, 28); } }
     bool BannerHasBtn { get { return banner != null && banner.HasButton; } }
 
-    [DllImport("user32.dll")] static extern bool ReleaseCapture();
-    [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr hWnd, int msg, int wParam, int lParam);
+    void ReleaseCapture() { Capture = false; }
+    IntPtr SendMessage(IntPtr hWnd, int msg, int wParam, int lParam) { Message m = Message.Create(hWnd, msg, (IntPtr)wParam, (IntPtr)lParam); DefWndProc(ref m); return m.Result; }
     [DllImport("kernel32.dll")] [return: MarshalAs(UnmanagedType.Bool)] static extern bool GlobalMemoryStatusEx([In, Out] MemStat stat);
 
     readonly EventWaitHandle showEvt = Program.ShowEvt;

@@ -32,6 +32,8 @@ public class WindowTests
                 using (Graphics g = Graphics.FromImage(bmp))
                     app.Call("PaintScene", g);
             }
+            app.Call("OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 400, 20, 0));
+            Assert.True(App.Ui(() => app.Form.Visible));
         }
     }
 
