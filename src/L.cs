@@ -309,6 +309,7 @@ internal static class L
         { "Version ", "Version " },
         { "Mises à jour, version ", "Updates, version " },
         { "Installer la version ", "Install version " },
+        { " ?\n\nLe programme va se fermer puis se rouvrir tout seul.", "?\n\nThe program will close and reopen by itself." },
         { "La version ", "Version " },
         { " est disponible.", " is available." },
         { "La mise à jour a échoué : ", "The update failed: " },
@@ -334,7 +335,6 @@ internal static class L
         { "Pic : vers ", "Peak: around " },
         { "Plus calme : vers ", "Quietest: around " },
         { "h, environ ", "h, about " },
-        { "Le ", "On the " },
         { " de chaque mois, à partir de la date choisie.", " of every month, from the chosen date." },
         { "Prévu : ", "Planned: " },
         { "Lancer RedM et rejoindre ", "Launch RedM and join " },
@@ -433,7 +433,10 @@ internal static class L
         { "point d'arrêt", "breakpoint" },
         { "exception C++ non gérée", "unhandled C++ exception" },
         { "erreur inconnue", "unknown error" },
-    }.OrderByDescending(p => p.Key.Length).ToList();
+        { " : ", ": " },
+    }.Concat(Enumerable.Range(1, 9).ToDictionary(d => "Le " + d, d => "On the " + d))
+     // Les textes entiers sont aussi des morceaux, pour les phrases jointes à d'autres (résultats, statuts).
+     .Concat(En.Where(p => p.Key.Contains(" "))).OrderByDescending(p => p.Key.Length).ToList();
 }
 
 internal static class Msg
