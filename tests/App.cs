@@ -47,7 +47,8 @@ sealed class App : IDisposable
         Site = "http://127.0.0.1:" + port + "/";
         Directory.CreateDirectory(SiteDir);
         Process site = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Root, "stubs/site.py") + "\" --port " + port + " --root /tmp/redmclean-tests/site") { UseShellExecute = false });
-        AppDomain.CurrentDomain.ProcessExit += delegate { try { site.Kill(); } catch { } KillRedM(); };
+        // xunit runs the tests in an AppDomain of their own, which is unloaded when they end.
+        AppDomain.CurrentDomain.DomainUnload += delegate { try { site.Kill(); } catch { } KillRedM(); };
         WaitFor(() => { try { new WebClient().DownloadString(Site + "_set?key=none&off=1"); return true; } catch { return false; } });
         Program.ShowEvt = new EventWaitHandle(false, EventResetMode.AutoReset);
         ManualResetEvent ready = new ManualResetEvent(false);
