@@ -34,17 +34,14 @@ internal partial class MainForm : Form
     static readonly string[] DayNames = { "Lun", "Mar", "Mer", "Jeu", "Ven", "Sam", "Dim" };
     static readonly string[] RecNames = { "Une seule fois", "Tous les N jours", "Certains jours", "Chaque mois" };
     static readonly string[] Presets = { "03:00", "08:00", "12:00", "20:00" };
-    /// <summary>Processus (minuscules) et nom des programmes qui s'accrochent à l'affichage du jeu.</summary>
-    static readonly string[][] OverlayApps =
-    {
-        new[] { "steam", "Steam" }, new[] { "discord", "Discord" }, new[] { "obs64", "OBS Studio" },
-        new[] { "msiafterburner", "MSI Afterburner" }, new[] { "rtss", "RivaTuner" }, new[] { "overwolf", "Overwolf" },
-    };
+    /// <summary>Nom des programmes qui s'accrochent à l'affichage du jeu et leurs processus, le premier servant à les repérer.</summary>
     static readonly Dictionary<string, string[]> OverlayProcs = new Dictionary<string, string[]>
     {
         { "Steam", new[] { "steam", "steamwebhelper" } }, { "Discord", new[] { "Discord" } }, { "OBS Studio", new[] { "obs64", "obs32" } },
         { "MSI Afterburner", new[] { "MSIAfterburner" } }, { "RivaTuner", new[] { "RTSS" } }, { "Overwolf", new[] { "Overwolf" } },
     };
+    /// <summary>Processus (minuscules) et nom de ces programmes.</summary>
+    static readonly string[][] OverlayApps = OverlayProcs.Select(p => new[] { p.Value[0].ToLowerInvariant(), p.Key }).ToArray();
 
     // Zones cliquables des pages.
     static readonly Rectangle WinRowRect = new Rectangle(X0, 396, CW, 72), AlertRowRect = new Rectangle(X0, 480, CW, 72);
