@@ -331,6 +331,8 @@ internal static class L
         { "En ligne, ", "Online, " },
         { " joueurs", " players" },
         { " joueur", " player" },
+        { " vidages", " cleanings" },
+        { " vidage", " cleaning" },
         { "Capacité : ", "Capacity: " },
         { "Pic : vers ", "Peak: around " },
         { "Plus calme : vers ", "Quietest: around " },

@@ -96,6 +96,7 @@ public class SiteTests
             Assert.Equal("Cache cleaning", L.T("Nettoyage du cache"));
             Assert.Equal("Clear the cache  (2,9 KB)".Replace(",", "."), L.T("Vider le cache  (" + 2936L.Fmt() + ")"));
             Assert.Equal("Online, 5 players", L.T("En ligne, 5 joueurs"));
+            Assert.Equal(new[] { "1 cleaning", "2 cleanings" }, new[] { "1 vidage", "2 vidages" }.Select(L.T));
             Assert.Equal("Install version 9.1.0?\n\nThe program will close and reopen by itself.", L.T("Installer la version 9.1.0 ?\n\nLe programme va se fermer puis se rouvrir tout seul."));
             Assert.Equal("• Switch RedM to the stable channel: close RedM first.", L.T("• Passer RedM sur le canal stable : ferme RedM d'abord."));
             Assert.Equal("Open", App.Ui(() => app.Get<NotifyIcon>("tray").ContextMenuStrip.Items[0].Text));
