@@ -216,7 +216,7 @@ internal partial class MainForm : Form
                     Program.AddHistory(freed, "Manuel");
                     // Launching is allowed over a running game here, because it was closed above
                     // after the user agreed.
-                    if (thenPlay) { bool ok; string reached = LaunchCore(server, true, out ok); SetStatus(freed.Fmt() + " libéré. " + reached, Theme.Green); }
+                    if (thenPlay) { bool ok; string reached = LaunchCore(server, true, out ok); SetStatus(freed.Fmt() + " libéré. " + reached, ok ? Theme.Green : Theme.Bad); }
                     else { SetStatus(freed.Fmt() + " libéré. Le cache de RedM est propre.", Theme.Green); }
                 }
                 else SetStatus("Terminé, mais " + failed.Count + " dossier(s) n'ont pas pu être supprimés.", Theme.Bad);
@@ -312,7 +312,7 @@ internal partial class MainForm : Form
         // Only fixes marked Default are offered, and the launch step is always added last.
         var fixes = BuildFixes().Where(x => x.Default).ToList();
         string addr = fav.Addr;
-        var launch = new FixAction { Title = "Lancer RedM et rejoindre " + fav.Name, Detail = "RedM démarre et se connecte directement à " + fav.Addr + ".", Default = true, Run = () => { bool ok; string r = LaunchCore(addr, false, out ok); SetStatus(r, Theme.Green); return r; } };
+        var launch = new FixAction { Title = "Lancer RedM et rejoindre " + fav.Name, Detail = "RedM démarre et se connecte directement à " + fav.Addr + ".", Default = true, Run = () => { bool ok; string r = LaunchCore(addr, false, out ok); SetStatus(r, ok ? Theme.Green : (r.Contains("déjà") ? Theme.Warn : Theme.Bad)); return r; } };
         fixes.Add(launch);
         // With no fix besides the launch, the game starts without showing a dialog.
         if (fixes.Count == 1)

@@ -88,7 +88,7 @@ internal partial class MainForm : Form
                     using (GraphicsPath p = new GraphicsPath())
                     {
                         p.AddLines(seg.ToArray());
-                        g.DrawPath(new Pen(Theme.Accent, 2.5f), p);
+                        using (Pen pen = new Pen(Theme.Accent, 2.5f)) g.DrawPath(pen, p);
                     }
                     using (SolidBrush fb = new SolidBrush(Color.FromArgb(40, Theme.Accent)))
                     {

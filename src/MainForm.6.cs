@@ -35,10 +35,10 @@ internal partial class MainForm : Form
         StringAlignment h = StringAlignment.Near, StringAlignment v = StringAlignment.Near, bool ellipsis = false)
     {
         using (SolidBrush b = new SolidBrush(c))
+        using (StringFormat sf = new StringFormat { Alignment = h, LineAlignment = v })
         {
             // NoWrap together with ellipsis keeps long text on one line and cuts it with "…"
             // instead of wrapping it out of the rectangle.
-            StringFormat sf = new StringFormat { Alignment = h, LineAlignment = v };
             if (ellipsis) { sf.Trimming = StringTrimming.EllipsisCharacter; sf.FormatFlags = StringFormatFlags.NoWrap; }
             // Every string goes through L.T before drawing, so callers pass the source text, not
             // the translated one.
@@ -171,9 +171,9 @@ internal partial class MainForm : Form
         Str(g, "Créé par Sam pour BELLEVIO", FB(9), Theme.Muted, new RectangleF(20, Height - 112, 190, 20));
         if (bellevioImg != null)
         {
-            // The logo sits 14 px after the measured width of the same signature string, so the
-            // two literals have to stay identical.
-            float lw = g.MeasureString("Créé par Sam pour BELLEVIO", FB(9), 300, StringFormat.GenericTypographic).Width;
+            // The logo sits 14 px after the measured width of the same signature string, as drawn
+            // in the current language, so the two literals have to stay identical.
+            float lw = g.MeasureString(L.T("Créé par Sam pour BELLEVIO"), FB(9), 300, StringFormat.GenericTypographic).Width;
             g.InterpolationMode = InterpolationMode.HighQualityBicubic;
             g.DrawImage(bellevioImg, 20 + lw + 14, Height - 115, 24, 24);
         }

@@ -87,12 +87,14 @@ internal partial class MainForm : Form {
             public List<string> lines;
             public FixResults() {}
             public void Apply() {
+                // A refusal or failure colour set by a fix, taken before the reload below resets it.
+                Color done = Runner.Form.statusColor == Theme.Warn || Runner.Form.statusColor == Theme.Bad ? Runner.Form.statusColor : Theme.Green;
                 Runner.Form.busy = false;
                 Runner.Form.Reload(false);
                 Runner.Form.RunDiagnostic();
-                // Quiet mode shows only the last result, minus its bullet prefix; with no fixes
-                // selected it shows a generic done message.
-                if (Runner.quiet) Runner.Form.SetStatus(lines.Count > 0 ? lines[lines.Count - 1].TrimStart('•', ' ') : "Terminé.", Theme.Green);
+                // Quiet mode shows only the last result, minus its bullet prefix, in that colour;
+                // with no fixes selected it shows a generic done message.
+                if (Runner.quiet) Runner.Form.SetStatus(lines.Count > 0 ? lines[lines.Count - 1].TrimStart('•', ' ') : "Terminé.", done);
                 else { Runner.Form.SetStatus("Corrections terminées.", Theme.Green); Msg.Show(Runner.Form, string.Join("\n", lines.ToArray()) + "\n\nLe diagnostic a été relancé.", "Correction automatique", MessageBoxButtons.OK, MessageBoxIcon.Information); }
             }
         }
