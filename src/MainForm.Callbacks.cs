@@ -2,13 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 internal enum BtnKind { Primary, Secondary, Close, Minimize }
@@ -16,9 +12,7 @@ internal enum BtnKind { Primary, Secondary, Close, Minimize }
 internal partial class MainForm : Form {
 
     private sealed class StableChannelFix {
-        public MainForm Owner;
         public string ini;
-        public StableChannelFix() {}
         public string Run() {
             // Refuses while the client runs, before the backup or any write happens.
             if (RedMRunningNow()) return "ferme RedM d'abord.";
@@ -34,10 +28,8 @@ internal partial class MainForm : Form {
     }
 
     private sealed class LogCleanupFix {
-        public MainForm Owner;
         public string logs;
         public string crashes;
-        public LogCleanupFix() {}
         public string Run() {
             long total = 0;
             foreach (string dir in new[] { logs, crashes }) if (dir != null && Directory.Exists(dir)) {
@@ -53,9 +45,7 @@ internal partial class MainForm : Form {
     }
 
     private sealed class OpenPageFix {
-        public MainForm Owner;
         public string url;
-        public OpenPageFix() {}
         public string Run() {
             try { Process.Start(url); return "page ouverte dans ton navigateur."; }
             catch { return "impossible d'ouvrir la page."; }
@@ -66,7 +56,6 @@ internal partial class MainForm : Form {
         public MainForm Form;
         public List<FixAction> selected;
         public bool quiet;
-        public FixRunner() {}
         public void Run() {
             var results = new FixResults();
             results.Runner = this;
@@ -83,9 +72,8 @@ internal partial class MainForm : Form {
         }
 
         internal sealed class FixResults {
-            public MainForm.FixRunner Runner;
+            public FixRunner Runner;
             public List<string> lines;
-            public FixResults() {}
             public void Apply() {
                 // A refusal or failure colour set by a fix, taken before the reload below resets it.
                 Color done = Runner.Form.statusColor == Theme.Warn || Runner.Form.statusColor == Theme.Bad ? Runner.Form.statusColor : Theme.Green;
@@ -105,20 +93,18 @@ internal partial class MainForm : Form {
         public string logs;
         public string gamePath;
         public MainForm Form;
-        public CrashWatch() {}
         public void Run() {
             var result = new CrashResult();
             result.Watch = this;
             // Waits eight seconds after the crash before reading the report and logs.
             Thread.Sleep(8000);
-            result.r = null;
             try {
-                string injInfo;
-                FindInjectors(gamePath, out injInfo);
+                string modKind;
+                FindInjectors(gamePath, out modKind);
                 // Sets a shared static flag on the analyzer before analyzing; concurrent watches
                 // would overwrite each other's value.
-                CrashAnalyzer.ReShade = injInfo == "ReShade";
-                result.r = CrashAnalyzer.Analyze(path, logs);
+                CrashAnalyzer.ReShade = modKind == "ReShade";
+                result.report = CrashAnalyzer.Analyze(path, logs);
             } catch { /* crash analysis must never take the app down */ }
             Form.WaitHandleCreated();
             // If posting to the UI fails, the busy flag is cleared here, since Notify will never
@@ -127,17 +113,16 @@ internal partial class MainForm : Form {
         }
 
         internal sealed class CrashResult {
-            public MainForm.CrashWatch Watch;
-            public CrashReport r;
-            public CrashResult() {}
+            public CrashWatch Watch;
+            public CrashReport report;
             public void Notify() {
                 Watch.Form.crashBusy = false;
                 // No report means analysis failed or found nothing; the busy flag is still cleared
                 // first so another watch can start.
-                if (r == null) return;
+                if (report == null) return;
                 Watch.Form.crashNotified = true;
                 Watch.Form.tray.Visible = true;
-                Watch.Form.tray.ShowBalloonTip(10000, L.T("RedM a planté"), L.T("Cause probable : " + r.Cause + ". Clique pour corriger."), ToolTipIcon.Warning);
+                Watch.Form.tray.ShowBalloonTip(10000, L.T("RedM a planté"), L.T("Cause probable : " + report.Cause + ". Clique pour corriger."), ToolTipIcon.Warning);
             }
         }
     }
@@ -147,7 +132,6 @@ internal partial class MainForm : Form {
         public float cy;
         public float s;
         public float flap;
-        public WingMirror() {}
         /// <summary>
         /// Mirrors a point around cx; flap scales only the vertical offset, so 0 collapses the
         /// shape onto cy and negative values flip it.
@@ -159,47 +143,42 @@ internal partial class MainForm : Form {
     private sealed class HitTargets {
         public List<KeyValuePair<Rectangle, Action>> Targets;
         public MainForm Form;
-        public HitTargets() {}
         public void Add(Rectangle r, Action a) { Targets.Add(new KeyValuePair<Rectangle, Action>(r, a)); }
     }
 
     private sealed class DatePick {
-        public MainForm.HitTargets Hits;
-        public DateTime d2;
-        public DatePick() {}
+        public HitTargets Hits;
+        public DateTime date;
         public void Apply() {
-            Hits.Form.plan.StartDate = d2;
+            Hits.Form.plan.StartDate = date;
             // Picking a date outside the shown month moves the calendar to that month's first day.
-            if (d2.Month != Hits.Form.calMonth.Month || d2.Year != Hits.Form.calMonth.Year) Hits.Form.calMonth = new DateTime(d2.Year, d2.Month, 1);
+            if (date.Month != Hits.Form.calMonth.Month || date.Year != Hits.Form.calMonth.Year) Hits.Form.calMonth = new DateTime(date.Year, date.Month, 1);
             Hits.Form.PlanChanged();
         }
     }
 
     private sealed class TimePick {
-        public MainForm.HitTargets Hits;
-        public string p;
-        public TimePick() {}
+        public HitTargets Hits;
+        public string preset;
         public void Apply() {
-            // Expects p as "HH:mm", with hours in the first two characters and minutes at index 3.
-            Hits.Form.plan.Hour = int.Parse(p.Substring(0, 2)); Hits.Form.plan.Minute = int.Parse(p.Substring(3, 2)); Hits.Form.PlanChanged();
+            // Expects preset as "HH:mm", with hours in the first two characters and minutes at index 3.
+            Hits.Form.plan.Hour = int.Parse(preset.Substring(0, 2)); Hits.Form.plan.Minute = int.Parse(preset.Substring(3, 2)); Hits.Form.PlanChanged();
         }
     }
 
     private sealed class RecurrencePick {
-        public MainForm.HitTargets Hits;
-        public int k;
-        public RecurrencePick() {}
+        public HitTargets Hits;
+        public int rec;
         public void Apply() {
             // Switching into recurrence 1 from another kind resets the interval to 1.
-            if (k == 1 && Hits.Form.plan.Rec != 1) Hits.Form.plan.Every = 1;
-            Hits.Form.plan.Rec = k; Hits.Form.PlanChanged();
+            if (rec == 1 && Hits.Form.plan.Rec != 1) Hits.Form.plan.Every = 1;
+            Hits.Form.plan.Rec = rec; Hits.Form.PlanChanged();
         }
     }
 
     private sealed class DayToggle {
-        public MainForm.HitTargets Hits;
+        public HitTargets Hits;
         public int bit;
-        public DayToggle() {}
         public void Apply() {
             int w = Hits.Form.plan.Days ^ bit;
             // Refuses to clear the last selected day, so at least one day bit always stays set.

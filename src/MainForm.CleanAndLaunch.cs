@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Linq;
 using System.Threading;
@@ -121,7 +120,7 @@ internal partial class MainForm : Form
     }
 
     // Processus RedM / CitizenFX du système
-    private static List<System.Diagnostics.Process> RedMProcesses()
+    private static List<Process> RedMProcesses()
     {
         return Process.GetProcesses().Where(p => (p.ProcessName.StartsWith("RedM", StringComparison.OrdinalIgnoreCase) && !p.ProcessName.StartsWith("RedMClean", StringComparison.OrdinalIgnoreCase)) || p.ProcessName.StartsWith("CitizenFX", StringComparison.OrdinalIgnoreCase)).ToList();
     }
@@ -173,7 +172,7 @@ internal partial class MainForm : Form
         {
             var r = Msg.Show(this, "RedM est ouvert.\n\nLe fermer maintenant ? Tout ce que tu fais dans le jeu sera interrompu.", "RedM est ouvert", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
             if (r != DialogResult.Yes) return;
-            SetStatus("Fermeture de RedM...", Theme.Accent); System.Windows.Forms.Application.DoEvents();
+            SetStatus("Fermeture de RedM...", Theme.Accent); Application.DoEvents();
             // Deleting while the game holds its files open would fail, so cleaning stops if the
             // game cannot be closed.
             if (!CloseRedM())
@@ -292,7 +291,6 @@ internal partial class MainForm : Form
         SetStatus("Analyse en cours...", Theme.Accent);
         string exe = RedMExe();
         bool running = redmRunning = RedMRunningNow();
-        var cacheItems = list.Items.Where(x => !x.ContentsOnly).ToList();
         var th = new Thread(() =>
         {
             // The analysis is refreshed first, so the fixes offered match the install as it is now.
@@ -388,7 +386,7 @@ internal partial class MainForm : Form
             object clients = Program.Dig(data, "clients");
             // Player limit is looked up at the top level first, then under vars with a different
             // capital letter.
-            object max = Program.Dig(data, new[] { "sv_maxclients" }) ?? Program.Dig(data, "vars", "sv_maxClients");
+            object max = Program.Dig(data, "sv_maxclients") ?? Program.Dig(data, "vars", "sv_maxClients");
             // Without a clients value, the state stays "unknown".
             if (clients == null) return st;
             st.Clients = Convert.ToInt32(clients);

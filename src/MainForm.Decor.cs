@@ -1,12 +1,7 @@
-#pragma warning disable 0219
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Text;
-using System.Media;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using Microsoft.VisualBasic;
 
 internal partial class MainForm : Form
 {
@@ -297,25 +292,25 @@ internal partial class MainForm : Form
     Flake NewFlake(bool anywhere, int kind)
     {
         // kind 0 : flocon neige, 1 : coeur, 2 : bulle doree
-        bool bubble = kind == 1, bubble2 = kind == 2;
+        bool heart = kind == 1, bubble = kind == 2;
         Color[] heartColors = { Color.FromArgb(255, 77, 136), Color.FromArgb(235, 40, 70), Color.FromArgb(255, 150, 190) };
         return new Flake
         {
             X0 = snowRnd.Next(0, this.Width),
-            Y = anywhere ? snowRnd.Next(0, this.Height) : (bubble || bubble2 ? this.Height + 12 : -6),
-            Speed = bubble ? -(0.5f + (float)snowRnd.NextDouble() * 1.0f) : bubble2 ? -(0.35f + (float)snowRnd.NextDouble() * 0.7f) : 0.7f + (float)snowRnd.NextDouble() * 1.6f,
+            Y = anywhere ? snowRnd.Next(0, this.Height) : (heart || bubble ? this.Height + 12 : -6),
+            Speed = heart ? -(0.5f + (float)snowRnd.NextDouble() * 1.0f) : bubble ? -(0.35f + (float)snowRnd.NextDouble() * 0.7f) : 0.7f + (float)snowRnd.NextDouble() * 1.6f,
             Amp = 4 + snowRnd.Next(0, 16),
             Phase = (float)(snowRnd.NextDouble() * 6.28),
-            R = bubble ? (4.5f + (float)snowRnd.NextDouble() * 5f) : bubble2 ? (0.9f + (float)snowRnd.NextDouble() * 1.4f) : (1.1f + (float)snowRnd.NextDouble() * 2.4f),
-            A = bubble ? (70 + snowRnd.Next(0, 90)) : bubble2 ? (90 + snowRnd.Next(0, 120)) : (110 + snowRnd.Next(0, 130)),
-            C = bubble2 ? Color.FromArgb(255, 150 + snowRnd.Next(0, 70), 20 + snowRnd.Next(0, 40)) : heartColors[snowRnd.Next(heartColors.Length)]
+            R = heart ? (4.5f + (float)snowRnd.NextDouble() * 5f) : bubble ? (0.9f + (float)snowRnd.NextDouble() * 1.4f) : (1.1f + (float)snowRnd.NextDouble() * 2.4f),
+            A = heart ? (70 + snowRnd.Next(0, 90)) : bubble ? (90 + snowRnd.Next(0, 120)) : (110 + snowRnd.Next(0, 130)),
+            C = bubble ? Color.FromArgb(255, 150 + snowRnd.Next(0, 70), 20 + snowRnd.Next(0, 40)) : heartColors[snowRnd.Next(heartColors.Length)]
         };
     }
 
     void UpdateAnim()
     {
         string t = Theme.Name;
-        bool snow = t == "Noel", hearts = t == "Valentin", bats2 = t == "NouvelAn";
+        bool snow = t == "Noel", hearts = t == "Valentin", fireworks = t == "NouvelAn";
         bool halloween = t == "Halloween";
         // Every particle list is cleared first, so switching themes never leaves particles from
         // the previous theme behind.
@@ -333,12 +328,12 @@ internal partial class MainForm : Form
         }
         // The timer is created once and reused. Later theme changes only start or stop it, so the
         // Tick handler is never attached twice.
-        if (snow || hearts || bats2 || halloween)
+        if (snow || hearts || fireworks || halloween)
         {
             if (animTimer == null)
             {
                 animTimer = new Timer { Interval = 50 };
-                animTimer.Tick += (EventHandler)delegate { AnimTick(); };
+                animTimer.Tick += delegate { AnimTick(); };
             }
             animTimer.Start();
         }

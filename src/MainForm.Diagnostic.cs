@@ -1,11 +1,9 @@
 using System;
-using System.Runtime.InteropServices;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using System.Threading;
 using System.IO;
-using Microsoft.Win32;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
@@ -277,8 +275,6 @@ internal partial class MainForm : Form
         // worker does not touch them.
         string exe = RedMExe();
         bool running = redmRunning;
-        // App rows, pinned servers excluded
-        List<RowItem> cacheItems = list.Items.Where(x => !x.ContentsOnly).ToList();
 
         new Thread(delegate ()
         {
@@ -307,8 +303,7 @@ internal partial class MainForm : Form
     private List<DiagItem> BuildDiagnostic(string exe, bool running, long cache)
     {
         List<DiagItem> r = new List<DiagItem>();
-        int cacheLevel = 0, diskLevel = 0;
-        double cacheGb = 0;
+        int diskLevel = 0;
         Dictionary<string, string> ini = ReadIni();
         string channel = ini.ContainsKey("UpdateChannel") ? ini["UpdateChannel"] : null;
 
@@ -382,8 +377,7 @@ internal partial class MainForm : Form
         HashSet<string> names = Native.ProcessNames();
         List<string> overlays = OverlayApps.Where(a => names.Contains(a[0])).Select(a => a[1]).ToList();
         string lastCause = crashes.Count > 0 ? (reports[0].Cause ?? "") : "";
-        bool blame = overlays.Any(n => lastCause.IndexOf(n.Split(' ')[0], StringComparison.OrdinalIgnoreCase) >= 0
-            || lastCause.IndexOf(n.Split(' ')[0], StringComparison.OrdinalIgnoreCase) >= 0);
+        bool blame = overlays.Any(n => lastCause.IndexOf(n.Split(' ')[0], StringComparison.OrdinalIgnoreCase) >= 0);
         r.Add(new DiagItem
         {
             Title = "Superpositions et capture",
@@ -448,11 +442,10 @@ internal partial class MainForm : Form
         catch { }
 
         // Cache size
-        double cg = cache / 1073741824.0;
+        double cacheGb = cache / 1073741824.0;
         // The cache is orange above 8 GB and red above 20 GB.
-        int cl = cg > 20 ? 2 : (cg > 8 ? 1 : 0);
-        cacheLevel = cl; cacheGb = cg;
-        r.Add(new DiagItem { Title = "Taille du cache", Value = Theme.Fmt(cache), Advice = cl >= 1 ? "Un vidage libère de la place et règle beaucoup de bugs." : "Taille raisonnable.", Level = cl });
+        int cacheLevel = cacheGb > 20 ? 2 : (cacheGb > 8 ? 1 : 0);
+        r.Add(new DiagItem { Title = "Taille du cache", Value = Theme.Fmt(cache), Advice = cacheLevel >= 1 ? "Un vidage libère de la place et règle beaucoup de bugs." : "Taille raisonnable.", Level = cacheLevel });
 
         facts = new DiagFacts
         {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
@@ -305,9 +304,7 @@ internal partial class MainForm : Form
                 // Only days before today are left unclickable; today itself can still be picked,
                 // and the time is checked later in ToggleSchedule.
                 if (d < DateTime.Today) continue;
-                // d is declared inside the loop body, so each lambda captures its own date rather
-                // than the last one.
-                add(DayCell(row, col), new DatePick { Hits = hits, d2 = d }.Apply);
+                add(DayCell(row, col), new DatePick { Hits = hits, date = d }.Apply);
             }
         // Top strip of the hour block steps up, bottom strip steps down; +23 mod 24 is a decrement
         // that wraps 0 to 23 without going negative.
@@ -318,19 +315,9 @@ internal partial class MainForm : Form
         add(new Rectangle(MinuteBlock.X, MinuteBlock.Y, MinuteBlock.Width, 26), () => { plan.Minute = (plan.Minute + 5) % 60; PlanChanged(); });
         add(new Rectangle(MinuteBlock.X, MinuteBlock.Bottom - 26, MinuteBlock.Width, 26), () => { plan.Minute = (plan.Minute + 55) % 60; PlanChanged(); });
         for (int i = 0; i < Presets.Length; i++)
-        {
-            // Copied into a local so each chip's lambda keeps its own preset instead of the loop
-            // variable.
-            string p = Presets[i];
-            add(ChipRect(i), new TimePick { Hits = hits, p = p }.Apply);
-        }
+            add(ChipRect(i), new TimePick { Hits = hits, preset = Presets[i] }.Apply);
         for (int i = 0; i < 4; i++)
-        {
-            // Local copy of i for the same reason: the lambda would otherwise see the final loop
-            // value 4.
-            int k = i;
-            add(PillRect(i), new RecurrencePick { Hits = hits, k = k }.Apply);
-        }
+            add(PillRect(i), new RecurrencePick { Hits = hits, rec = i }.Apply);
         // Interval buttons and weekday chips only exist as targets for their own recurrence mode,
         // so clicks there do nothing in the other modes.
         if (plan.Rec == 1)
@@ -345,8 +332,7 @@ internal partial class MainForm : Form
             {
                 // Each weekday is one bit of plan.Days, bit 0 for the first chip; XOR toggles it,
                 // so tapping twice restores the previous mask.
-                int bit = 1 << i;
-                add(WeekChip(i), new DayToggle { Hits = hits, bit = bit }.Apply);
+                add(WeekChip(i), new DayToggle { Hits = hits, bit = 1 << i }.Apply);
             }
         add(SwitchRect, () => ToggleSchedule());
         return t;

@@ -6,11 +6,9 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Text;
 using System.Collections.Generic;
 using System.Reflection;
 using Microsoft.VisualBasic.FileIO;
-using Microsoft.Win32;
 
 partial class MainForm : Form
 {
@@ -41,14 +39,14 @@ partial class MainForm : Form
     // qui colle. Chaque action dit son effet avant qu'on décoche.
     List<FixAction> BuildFixes()
     {
-        List<FixAction> L = new List<FixAction>();
+        List<FixAction> fixes = new List<FixAction>();
         // facts is copied to a local once, so every check below reads the same snapshot even if a
         // new diagnostic replaces the field meanwhile.
         DiagFacts f = facts;
-        if (f == null) return L;
+        if (f == null) return fixes;
 
         if (!f.DataFound)
-            L.Add(new FixAction { Title = "Retrouver le dossier de RedM", Detail = "Détection automatique du dossier de cache.", Default = true,
+            fixes.Add(new FixAction { Title = "Retrouver le dossier de RedM", Detail = "Détection automatique du dossier de cache.", Default = true,
                 Run = () => (string)Invoke((Func<string>)delegate
                 {
                     Program.ForgetSavedPath(); dataPath = Program.DataPath; Reload(false);
@@ -62,7 +60,7 @@ partial class MainForm : Form
             string[] procs; if (!OverlayProcs.TryGetValue(lbl, out procs)) continue;
             // A null LastCause counts as an empty string, so cause is false instead of throwing.
             bool cause = (f.LastCause ?? "").IndexOf(lbl, StringComparison.OrdinalIgnoreCase) >= 0;
-            L.Add(new FixAction { Title = "Fermer " + lbl + (cause ? " (lié au dernier plantage)" : ""),
+            fixes.Add(new FixAction { Title = "Fermer " + lbl + (cause ? " (lié au dernier plantage)" : ""),
                 Detail = lbl == "Steam" && IsSteamGame(f.GamePath)
                     ? "Si ton jeu se lance par Steam, il vaut mieux désactiver sa superposition (Paramètres, En jeu) que de le fermer."
                     : "Ferme ce programme pour libérer le jeu. Pense à désactiver aussi sa superposition dans ses réglages.",
@@ -92,7 +90,7 @@ partial class MainForm : Form
             // facts.ModFiles changes before it runs.
             List<string> files = f.ModFiles.ToList();
             bool cause = (f.LastCause ?? "").IndexOf("ReShade", StringComparison.OrdinalIgnoreCase) >= 0;
-            L.Add(new FixAction { Title = "Supprimer " + (CrashAnalyzer.ReShade ? "ReShade" : "le mod du jeu") + (cause ? " (lié au dernier plantage)" : ""),
+            fixes.Add(new FixAction { Title = "Supprimer " + (CrashAnalyzer.ReShade ? "ReShade" : "le mod du jeu") + (cause ? " (lié au dernier plantage)" : ""),
                 Detail = "Envoie " + string.Join(", ", files.Select(x => Path.GetFileName(x)).ToArray()) + " à la Corbeille, tu peux le restaurer. Tes réglages et shaders ne sont pas touchés.",
                 Default = cause,
                 Run = delegate
@@ -105,9 +103,8 @@ partial class MainForm : Form
 
         if (f.Channel != null && (f.Channel.Equals("beta", StringComparison.OrdinalIgnoreCase) || f.Channel.Equals("canary", StringComparison.OrdinalIgnoreCase)) && f.IniPath != null)
         {
-            string ini = f.IniPath;
-            L.Add(new FixAction { Title = "Passer RedM sur le canal stable", Detail = "Le canal " + f.Channel + " est plus récent mais parfois instable. RedM retéléchargera ses fichiers au prochain lancement.",
-                Default = false, Run = new StableChannelFix { Owner = this, ini = ini }.Run });
+            fixes.Add(new FixAction { Title = "Passer RedM sur le canal stable", Detail = "Le canal " + f.Channel + " est plus récent mais parfois instable. RedM retéléchargera ses fichiers au prochain lancement.",
+                Default = false, Run = new StableChannelFix { ini = f.IniPath }.Run });
         }
 
         // Targets are captured when the list is built, so the cache fix deletes what was checked
@@ -117,15 +114,13 @@ partial class MainForm : Form
         // then can it justify a clean when the cache level is 0.
         bool crashFresh = f.LastCrash != null && f.CrashAgeDays < 7 && !f.LastCrash.ThirdParty;
         if ((f.CacheLevel >= 1 || crashFresh) && targets.Count > 0)
-            L.Add(new FixAction { Title = "Vider le cache", Detail = targets.Count + " dossier(s) coché(s) dans Nettoyage. RedM sera fermé s'il est ouvert. Le dossier " + protectedName + " n'est pas touché.",
+            fixes.Add(new FixAction { Title = "Vider le cache", Detail = targets.Count + " dossier(s) coché(s) dans Nettoyage. RedM sera fermé s'il est ouvert. Le dossier " + protectedName + " n'est pas touché.",
                 Default = true, Run = delegate { return CleanForFix(targets); } });
 
         if (f.DiskLevel >= 1)
         {
-            string logs = LogsDir();
-            string crashes = CrashDir();
-            L.Add(new FixAction { Title = "Libérer de la place", Detail = "Vide les journaux et les rapports de plantage. Tu perds l'historique des plantages utilisé par le diagnostic.",
-                Default = f.DiskLevel >= 2, Run = new LogCleanupFix { Owner = this, logs = logs, crashes = crashes }.Run });
+            fixes.Add(new FixAction { Title = "Libérer de la place", Detail = "Vide les journaux et les rapports de plantage. Tu perds l'historique des plantages utilisé par le diagnostic.",
+                Default = f.DiskLevel >= 2, Run = new LogCleanupFix { logs = LogsDir(), crashes = CrashDir() }.Run });
         }
 
         string crashCause = f.LastCrash != null ? f.LastCrash.Cause : null;
@@ -136,11 +131,11 @@ partial class MainForm : Form
             string url = crashCause.IndexOf("NVIDIA", StringComparison.OrdinalIgnoreCase) >= 0 ? "https://www.nvidia.com/en-us/geforce/drivers/"
                 : crashCause.IndexOf("AMD", StringComparison.OrdinalIgnoreCase) >= 0 ? "https://www.amd.com/en/support/download/drivers.html"
                 : "https://www.intel.com/content/www/us/en/download-center/home.html";
-            L.Add(new FixAction { Title = "Ouvrir la page du pilote graphique", Detail = "Le dernier plantage vient du pilote. Installe la dernière version depuis la page officielle.",
+            fixes.Add(new FixAction { Title = "Ouvrir la page du pilote graphique", Detail = "Le dernier plantage vient du pilote. Installe la dernière version depuis la page officielle.",
                 Default = true, Run = delegate { OpenUrl(url); return "page ouverte."; } });
         }
 
-        return L;
+        return fixes;
     }
 
     void FixClicked()
@@ -257,26 +252,26 @@ partial class MainForm : Form
     {
         DiagFacts f = facts;
         List<CrashReport> rs = f != null && f.Reports != null ? f.Reports : new List<CrashReport>();
-        int avec = rs.Count;
+        int count = rs.Count;
 
         StringBuilder txt = new StringBuilder();
         txt.AppendLine("Pourquoi RedM plante chez toi");
         txt.AppendLine();
 
-        if (avec > 0)
+        if (count > 0)
         {
             // Unidentified causes are excluded, so the top cause is one with a real name; with
             // only such crashes parCause is null.
             var parCause = rs.Where(x => x.Cause != null && x.Cause != "Cause non identifiée").GroupBy(x => x.Cause).OrderByDescending(g => g.Count()).FirstOrDefault();
-            txt.AppendLine("• Sur tes " + avec + " derniers plantages, " + (parCause != null ? parCause.Count() + " ont pour cause probable : " + parCause.Key + "." : "aucune cause n'a pu être identifiée avec certitude."));
+            txt.AppendLine("• Sur tes " + count + " derniers plantages, " + (parCause != null ? parCause.Count() + " ont pour cause probable : " + parCause.Key + "." : "aucune cause n'a pu être identifiée avec certitude."));
 
             // A null FaultModule is counted as code injected from outside the game.
             int injecte = rs.Count(x => x.FaultModule == null);
-            if (injecte > 0) txt.AppendLine("• " + injecte + " sur " + avec + " passent par du code injecté hors du jeu : c'est la signature d'un programme qui s'accroche à l'affichage.");
+            if (injecte > 0) txt.AppendLine("• " + injecte + " sur " + count + " passent par du code injecté hors du jeu : c'est la signature d'un programme qui s'accroche à l'affichage.");
 
             // First is safe here because this block only runs when rs has at least one report.
             var parCode = rs.GroupBy(x => x.Code).OrderByDescending(g => g.Count()).First();
-            txt.AppendLine("• Type d'erreur le plus courant : " + CrashAnalyzer.ExplainCode(parCode.Key, ulong.MaxValue) + ", " + parCode.Count() + " fois sur " + avec + ". Un programme a touché une zone de mémoire qu'il n'avait pas le droit de toucher.");
+            txt.AppendLine("• Type d'erreur le plus courant : " + CrashAnalyzer.ExplainCode(parCode.Key, ulong.MaxValue) + ", " + parCode.Count() + " fois sur " + count + ". Un programme a touché une zone de mémoire qu'il n'avait pas le droit de toucher.");
         }
 
         if (CrashAnalyzer.ReShade)
@@ -291,7 +286,7 @@ partial class MainForm : Form
     void CopyReport()
     {
         StringBuilder sb = new StringBuilder();
-        sb.AppendLine("RedM Clean " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(3) + " : rapport de diagnostic");
+        sb.AppendLine("RedM Clean " + Assembly.GetExecutingAssembly().GetName().Version.ToString(3) + " : rapport de diagnostic");
         sb.AppendLine("Date : " + DateTime.Now.ToString("dd/MM/yyyy HH:mm"));
         sb.AppendLine("Windows : " + Environment.OSVersion.Version + (Environment.Is64BitOperatingSystem ? " (64 bits)" : " (32 bits)"));
         sb.AppendLine();

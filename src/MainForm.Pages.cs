@@ -112,12 +112,12 @@ internal partial class MainForm : Form
         // The hour hand also moves with the minutes. At 3:30, (3 + 0.5) × 30° = 105°. The minute
         // hand turns 6° per minute (PI/30). Hour % 12 lets 15 h and 3 h share a position.
         double h = (plan.Hour % 12 + plan.Minute / 60.0) * Math.PI / 6.0, m = plan.Minute * Math.PI / 30.0;
-        using (Pen hand = new Pen(Theme.Text, 4)) using (Pen secPen = new Pen(Theme.Accent, 3))
-        { hand.StartCap = hand.EndCap = System.Drawing.Drawing2D.LineCap.Round; secPen.StartCap = secPen.EndCap = System.Drawing.Drawing2D.LineCap.Round;
+        using (Pen hourHand = new Pen(Theme.Text, 4)) using (Pen minuteHand = new Pen(Theme.Accent, 3))
+        { hourHand.StartCap = hourHand.EndCap = System.Drawing.Drawing2D.LineCap.Round; minuteHand.StartCap = minuteHand.EndCap = System.Drawing.Drawing2D.LineCap.Round;
             // The hour hand is half the radius and the minute hand is 0.78 of it, so the two stay
             // distinguishable.
-            g.DrawLine(hand, cx, cy, (float)(cx + rad * 0.5 * Math.Sin(h)), (float)(cy - rad * 0.5 * Math.Cos(h)));
-            g.DrawLine(secPen, cx, cy, (float)(cx + rad * 0.78 * Math.Sin(m)), (float)(cy - rad * 0.78 * Math.Cos(m))); }
+            g.DrawLine(hourHand, cx, cy, (float)(cx + rad * 0.5 * Math.Sin(h)), (float)(cy - rad * 0.5 * Math.Cos(h)));
+            g.DrawLine(minuteHand, cx, cy, (float)(cx + rad * 0.78 * Math.Sin(m)), (float)(cy - rad * 0.78 * Math.Cos(m))); }
         using (Brush pivot = new SolidBrush(Theme.Accent)) g.FillEllipse(pivot, cx - 4, cy - 4, 8, 8);
 
         // flèches HH:MM discrètes au-dessus et en dessous de chaque bloc
@@ -430,9 +430,9 @@ internal partial class MainForm : Form
     // ---------------------------------------------------------------
     // Interactions
     // ---------------------------------------------------------------
-    void Minimize(object s, EventArgs e) => Close();
+    void DoClose(object s, EventArgs e) => Close();
 
-    void Minimize2(object s, EventArgs e) => WindowState = FormWindowState.Minimized;
+    void DoMinimize(object s, EventArgs e) => WindowState = FormWindowState.Minimized;
 
     void ItemChanged(object s, EventArgs e)
     {
@@ -442,9 +442,9 @@ internal partial class MainForm : Form
         Invalidate();
     }
 
-    void DoSelectAll(object s, EventArgs e) => Clear(false, null);
+    void DoClear(object s, EventArgs e) => Clear(false, null);
 
-    void DoSelectNone(object s, EventArgs e) => Clear(true, null);
+    void DoClearAndPlay(object s, EventArgs e) => Clear(true, null);
 
     void DoReload(object s, EventArgs e)
     {
@@ -512,5 +512,5 @@ internal partial class MainForm : Form
         }
     }
 
-    void DoLanguage(object s, EventArgs e) => ChangeLang(true);
+    void DoFrench(object s, EventArgs e) => ChangeLang(true);
 }

@@ -105,8 +105,8 @@ internal partial class MainForm : Form
         list.Bounds = new Rectangle(X0, 222, CW, 226);
         list.ItemChanged += ItemChanged;
         Controls.Add(list);
-        btnClear = Btn("Vider le cache", BtnKind.Primary, new Rectangle(X0, 546, 220, 44), DoSelectAll);
-        btnPlay = Btn("Vider et jouer", BtnKind.Secondary, new Rectangle(X0 + 228, 546, 150, 44), DoSelectNone);
+        btnClear = Btn("Vider le cache", BtnKind.Primary, new Rectangle(X0, 546, 220, 44), DoClear);
+        btnPlay = Btn("Vider et jouer", BtnKind.Secondary, new Rectangle(X0 + 228, 546, 150, 44), DoClearAndPlay);
         btnRefresh = Btn("Actualiser", BtnKind.Secondary, new Rectangle(X0 + 386, 546, 110, 44), DoReload);
         btnOpen = Btn("Ouvrir le dossier", BtnKind.Secondary, new Rectangle(X0 + 504, 546, 140, 44), DoOpen);
         btnClearHist = Btn("Effacer l'historique", BtnKind.Secondary, new Rectangle(X0 + CW - 196, 110, 176, 36), DoClearHist);
@@ -123,12 +123,12 @@ internal partial class MainForm : Form
         btnOpenS = Btn("Ouvrir", BtnKind.Secondary, new Rectangle(530, 180, 120, 36), DoOpenFolder);
         btnShortcut = Btn("Créer le raccourci", BtnKind.Secondary, new Rectangle(X0 + CW - 220, 262, 200, 40), DoShortcut);
         btnCheck = Btn("Vérifier", BtnKind.Secondary, new Rectangle(X0 + CW - 220, 360, 200, 40), DoUpdate);
-        btnLangFr = Btn("Français", BtnKind.Primary, new Rectangle(X0 + CW - 260, LangRow.Y + 14, 116, 34), DoLanguage);
+        btnLangFr = Btn("Français", BtnKind.Primary, new Rectangle(X0 + CW - 260, LangRow.Y + 14, 116, 34), DoFrench);
         btnLangEn = Btn("English", BtnKind.Secondary, new Rectangle(X0 + CW - 136, LangRow.Y + 14, 116, 34), delegate { ChangeLang(false); });
         btnSite = Btn("Site web", BtnKind.Primary, new Rectangle(X0 + 122, 420, 190, 44), delegate { OpenUrl(Program.SiteUrl); });
         btnDiscord = Btn("Discord", BtnKind.Secondary, new Rectangle(X0 + 332, 420, 190, 44), delegate { OpenUrl(Program.DiscordUrl); });
-        Btn("", BtnKind.Close, new Rectangle(FormW - 46, 12, 34, 30), Minimize);
-        Btn("", BtnKind.Minimize, new Rectangle(FormW - 84, 12, 34, 30), Minimize2);
+        Btn("", BtnKind.Close, new Rectangle(FormW - 46, 12, 34, 30), DoClose);
+        Btn("", BtnKind.Minimize, new Rectangle(FormW - 84, 12, 34, 30), DoMinimize);
         foreach (Fav f in favs) srv[f.Addr] = new SrvStatus();
         ApplyTheme(Program.SeasonIndex());
         SetupTray();
@@ -257,7 +257,7 @@ internal partial class MainForm : Form
     /// <summary>Niveau du cache relevé par le dernier diagnostic : 0 normal, 1 gros, 2 énorme.</summary>
     int CacheLevel() { DiagFacts f = facts; return f != null ? f.CacheLevel : 0; }
 
-    void OpenUrl(string url) { new OpenPageFix { Owner = this, url = url }.Run(); }
+    void OpenUrl(string url) { new OpenPageFix { url = url }.Run(); }
 
     // ---------------- Mises à jour
     /// <summary>Lit version.json sur le site : version, url de l'exe, sha256 et page facultative.</summary>

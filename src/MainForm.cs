@@ -8,10 +8,7 @@ using System.Reflection;
 using System.Diagnostics;
 using System.Threading;
 using System.Linq;
-using System.Diagnostics.Eventing.Reader;
 using System.Globalization;
-using Microsoft.Win32;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 internal partial class MainForm : Form
@@ -263,7 +260,7 @@ internal partial class MainForm : Form
                 // The ticks query value makes every request URL unique so a cached copy of the
                 // file is never returned.
                 var json = Program.Http(Program.SiteUrl + "annonces.json?t=" + DateTime.UtcNow.Ticks, 5000);
-                object[] anns = Program.Dig(Program.ParseJson(json), new string[] { "annonces" }) as object[];
+                object[] anns = Program.Dig(Program.ParseJson(json), "annonces") as object[];
                 if (anns != null)
                     foreach (object it in anns)
                     {

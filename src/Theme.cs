@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
-using System.IO;
 
 /// <summary>Un jeu de couleurs ; le nom choisit le décor saisonnier.</summary>
 internal sealed class Skin
