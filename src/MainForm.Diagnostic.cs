@@ -20,7 +20,7 @@ internal partial class MainForm : Form
         Chip(g, BackRect, "‹  Retour", false, FB(9f));
         Str(g, f.Name, FH(12f), Theme.Text, new RectangleF(384f, 266f, 508f, 30f), StringAlignment.Near, StringAlignment.Center, true);
 
-        RectangleF counts = new RectangleF(248f, 306f, 644f, 70f);
+        RectangleF counts = new RectangleF(X0, 306f, CW, 70f);
         Box(g, counts, Theme.CR + 2f, Theme.Card, Theme.Border);
         bool online = s.State == "online";
         Str(g, online ? s.Clients.ToString() : "...", FH(28f), Theme.Text, new RectangleF(270f, 312f, 100f, 54f), StringAlignment.Near, StringAlignment.Center, false);
@@ -29,7 +29,7 @@ internal partial class MainForm : Form
         Str(g, f.Addr, FB(8.5f), Theme.Muted, new RectangleF(532f, 346f, 340f, 18f), StringAlignment.Far, StringAlignment.Near, true);
 
         // Chart
-        RectangleF chart = new RectangleF(248f, 386f, 644f, 170f);
+        RectangleF chart = new RectangleF(X0, 386f, CW, 170f);
         Box(g, chart, Theme.CR + 2f, Theme.Card, Theme.Border);
         Str(g, "Joueurs sur les 24 dernières heures", FH(9.5f), Theme.Muted, new RectangleF(264f, 392f, 360f, 18f), StringAlignment.Near, StringAlignment.Near, false);
         float cx0 = 298f, cx1 = 872f, cy0 = 418f;

@@ -193,7 +193,7 @@ internal partial class MainForm : Form
     private void DrawHeader(Graphics g)
     {
         Str(g, PageTitles[page], FH(20), Theme.Text, new RectangleF(X0, 20, 544, 34));
-        Str(g, PageSubs[page], FB(9.5f), Theme.Muted, new RectangleF(X0, 56, 644, 20));
+        Str(g, PageSubs[page], FB(9.5f), Theme.Muted, new RectangleF(X0, 56, CW, 20));
     }
 
     // ===================================================== page : Nettoyage
@@ -204,13 +204,13 @@ internal partial class MainForm : Form
         long size = list.Items.Sum(x => x.Size), freed = list.Items.Where(x => x.Checked).Sum(x => x.Size);
 
         //espace libérable, en haut
-        RectangleF hero = new RectangleF(X0, 96, 644, 92);
+        RectangleF hero = new RectangleF(X0, 96, CW, 92);
         using (GraphicsPath p = Theme.Round(hero, Theme.CR + 4))
         using (LinearGradientBrush b = new LinearGradientBrush(hero, Theme.Mix(Theme.Card, Theme.Accent, 0.16), Theme.Card, 0f))
         using (Pen pen = new Pen(Theme.Border))
         { g.FillPath(b, p); g.DrawPath(pen, p); }
-        Str(g, "ESPACE RÉCUPÉRABLE", FB(9), Theme.Muted, new RectangleF(248 + 24, 108, 300, 18));
-        Str(g, Theme.Fmt(freed), FH(28), Theme.Text, new RectangleF(248 + 22, 126, 360, 50));
+        Str(g, "ESPACE RÉCUPÉRABLE", FB(9), Theme.Muted, new RectangleF(X0 + 24, 108, 300, 18));
+        Str(g, Theme.Fmt(freed), FH(28), Theme.Text, new RectangleF(X0 + 22, 126, 360, 50));
         int count = list.Items.Count(x => x.Checked);
         Str(g, count + " sur " + list.Items.Count + " dossiers cochés", FB(9.5f), Theme.Muted, new RectangleF(X0 + 344, 112, 276, 20), StringAlignment.Far);
         Str(g, "Total en cache : " + Theme.Fmt(size), FB(9.5f), Theme.Muted, new RectangleF(X0 + 344, 136, 276, 20), StringAlignment.Far);
@@ -218,17 +218,17 @@ internal partial class MainForm : Form
         Str(g, "Dossiers à nettoyer", FH(10), Theme.Text, new RectangleF(X0 + 2, 198, 300, 20));
 
         //bandeau du dossier protégé, en bas
-        RectangleF ok = new RectangleF(X0, 456, 644, 56);
+        RectangleF ok = new RectangleF(X0, 456, CW, 56);
         Box(g, ok, Theme.CR, Theme.ProtFill, Color.FromArgb(100, Theme.Green));
         using (Pen thin = new Pen(Theme.Green, 2.2f))
             g.DrawArc(thin, X0 + 24, 472, 12, 14, 180, 180);
         using (SolidBrush b = new SolidBrush(Theme.Green))
-        using (GraphicsPath p = Theme.Round(new RectangleF(248 + 20, 480, 20, 15), 3)) g.FillPath(b, p);
+        using (GraphicsPath p = Theme.Round(new RectangleF(X0 + 20, 480, 20, 15), 3)) g.FillPath(b, p);
         Str(g, protectedName, FH(11), Theme.Text, new RectangleF(304, 463, 300, 22));
         Str(g, "Protégé, jamais supprimé", FB(8.5f), Theme.Green, new RectangleF(305, 485, 300, 18));
         Str(g, Theme.Fmt(protectedSize), FH(10.5f), Theme.Muted, new RectangleF(X0 + 484, 474, 138, 22), StringAlignment.Far);
 
-        Str(g, statusText, FB(9), statusColor, new RectangleF(248, 518, 644, 16), StringAlignment.Center);
+        Str(g, statusText, FB(9), statusColor, new RectangleF(X0, 518, CW, 16), StringAlignment.Center);
     }
 
     // ================================================= page : Vider automatiquement
@@ -251,7 +251,7 @@ internal partial class MainForm : Form
             Str(g, t[i], FH(11.5f), Theme.Text, new RectangleF(r.X + 62, r.Y + 17, r.Width - 90, 24));
             Str(g, des[i], FB(9.5f), Theme.Muted, new RectangleF(r.X + 62, r.Y + 46, r.Width - 90, 22));
         }
-        RectangleF box = new RectangleF(X0, 292, 644, 92);
+        RectangleF box = new RectangleF(X0, 292, CW, 92);
         Box(g, box, Theme.CR + 2, Theme.Card, Theme.Border);
         DateTime last = Program.LastClean;
         // DateTime.MinValue stands for "never cleared".
@@ -271,7 +271,7 @@ internal partial class MainForm : Form
         Str(g, "Alerte après un plantage", FH(11), Theme.Text, new RectangleF(X0 + 24, AlertRowRect.Y + 12, 400, 22));
         Str(g, "Une notification te dit pourquoi RedM a planté et propose de corriger.", FB(9), Theme.Muted, new RectangleF(X0 + 24, AlertRowRect.Y + 38, 524, 20));
         Switch(g, new RectangleF(822, AlertRowRect.Y + 22, 46, 26), Program.CrashAlerts);
-        Str(g, "Les dossiers vidés sont ceux cochés dans Nettoyage. Le dossier " + protectedName + " n'est jamais touché.", FB(9), Theme.Muted, new RectangleF(X0, 562, 644, 36));
+        Str(g, "Les dossiers vidés sont ceux cochés dans Nettoyage. Le dossier " + protectedName + " n'est jamais touché.", FB(9), Theme.Muted, new RectangleF(X0, 562, CW, 36));
     }
 
     private static Rectangle DayCell(int row, int col) { return new Rectangle(CalRect.X + 15 + col * 40, CalRect.Y + 84 + row * 38, 40, 38); }

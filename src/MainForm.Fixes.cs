@@ -304,7 +304,7 @@ partial class MainForm : Form
     {
         if (diag.Count == 0)
         {
-            Str(g, diagBusy ? "Analyse en cours..." : "Aucune donnée.", FB(10.5f), Theme.Muted, new RectangleF(248, 260, 644, 30), StringAlignment.Center, StringAlignment.Near, false);
+            Str(g, diagBusy ? "Analyse en cours..." : "Aucune donnée.", FB(10.5f), Theme.Muted, new RectangleF(X0, 260, CW, 30), StringAlignment.Center, StringAlignment.Near, false);
             return;
         }
 
@@ -319,7 +319,7 @@ partial class MainForm : Form
         foreach (DiagItem it in diag)
         {
             float h = it.Big ? 122 : 46;
-            RectangleF r = new RectangleF(248, y, 644, h);
+            RectangleF r = new RectangleF(X0, y, CW, h);
             Color col = LvlColor(it.Level);
             Box(g, r, Theme.CR + 2, Theme.Card, Theme.Border);
             // Small cards centre the dot vertically: a 46 px card gives (46-14)/2 = 16.

@@ -224,7 +224,7 @@ internal partial class MainForm : Form
         var all = Program.LoadHistory();
         // The total is summed as long, so large byte counts from many clean-ups do not overflow.
         long total = all.Sum(x => x.Bytes);
-        RectangleF card = new RectangleF(248, 96, 644, 64);
+        RectangleF card = new RectangleF(X0, 96, CW, 64);
         Box(g, card, Theme.CR + 2, Theme.Card, Theme.Border);
         Str(g, "TOTAL LIBÉRÉ", FB(8.5f), Theme.Muted,
             new RectangleF(272, 106, 200, 16), StringAlignment.Near, StringAlignment.Near);
@@ -236,7 +236,7 @@ internal partial class MainForm : Form
         if (all.Count == 0)
         {
             Str(g, "Aucun vidage pour le moment.", FB(10.5f), Theme.Muted,
-                new RectangleF(248, 260, 644, 30), StringAlignment.Center, StringAlignment.Near);
+                new RectangleF(X0, 260, CW, 30), StringAlignment.Center, StringAlignment.Near);
             return;
         }
         // Seules les lignes remplies sont dessinées, neuf au plus.
@@ -244,7 +244,7 @@ internal partial class MainForm : Form
         for (int i = 0; i < drawn; i++)
         {
             var e = all[i];
-            RectangleF row = new RectangleF(248, 176 + i * 50, 644, 44);
+            RectangleF row = new RectangleF(X0, 176 + i * 50, CW, 44);
             Box(g, row, Theme.CR, Theme.Card, Theme.Border);
             Str(g, e.When.ToString(L.DateFull, L.Culture), FH(10.5f), Theme.Text,
                 new RectangleF(row.X + 20, row.Y, 260, row.Height), StringAlignment.Near, StringAlignment.Center);
@@ -265,7 +265,7 @@ internal partial class MainForm : Form
 
     void PaintSettings(Graphics g)
     {
-        RectangleF card = new RectangleF(248, 96, 644, 132);
+        RectangleF card = new RectangleF(X0, 96, CW, 132);
         Box(g, card, Theme.CR + 2, Theme.Card, Theme.Border);
         Str(g, "Dossier RedM", FH(11f), Theme.Text,
             new RectangleF(270, 108, 300, 22), StringAlignment.Near, StringAlignment.Near);
@@ -278,7 +278,7 @@ internal partial class MainForm : Form
             FB(9), exists ? Theme.Green : Theme.Bad,
             new RectangleF(270, 154, 600, 18), StringAlignment.Near, StringAlignment.Near);
 
-        RectangleF sc = new RectangleF(248, 240, 644, 86);
+        RectangleF sc = new RectangleF(X0, 240, CW, 86);
         Box(g, sc, Theme.CR + 2, Theme.Card, Theme.Border);
         Str(g, "Raccourci sur le bureau", FH(11f), Theme.Text,
             new RectangleF(270, 254, 300, 22), StringAlignment.Near, StringAlignment.Near);
@@ -286,7 +286,7 @@ internal partial class MainForm : Form
             new RectangleF(270, 280, 320, 18), StringAlignment.Near, StringAlignment.Near);
 
         // Mise à jour : version actuelle et bouton de vérification.
-        RectangleF up = new RectangleF(248, 338, 644, 86);
+        RectangleF up = new RectangleF(X0, 338, CW, 86);
         Box(g, up, Theme.CR + 2, Theme.Card, Theme.Border);
         string ver = Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
         Str(g, "Mises à jour, version " + ver, FH(11f), Theme.Text,
@@ -295,7 +295,7 @@ internal partial class MainForm : Form
         Str(g, updateStatus.Length > 0 ? updateStatus : "Le programme vérifie tout seul au démarrage.", FB(9), Theme.Muted,
             new RectangleF(270, 378, 374, 36), StringAlignment.Near, StringAlignment.Near);
 
-        RectangleF prot = new RectangleF(248, 436, 644, 54);
+        RectangleF prot = new RectangleF(X0, 436, CW, 54);
         Box(g, prot, Theme.CR + 2, Theme.ProtFill, Color.FromArgb(100, Theme.Green));
         Str(g, "Dossier protégé", FH(11f), Theme.Text,
             new RectangleF(270, 448, 300, 22), StringAlignment.Near, StringAlignment.Near);
@@ -318,11 +318,11 @@ internal partial class MainForm : Form
 
     void PaintAbout(Graphics g)
     {
-        RectangleF card = new RectangleF(248, 96, 644, 400);
+        RectangleF card = new RectangleF(X0, 96, CW, 400);
         Box(g, card, Theme.CR + 4, Theme.Card, Theme.Border);
         // The centre is 248 + 322 = 570, the middle of the card, and the logo and credit line are
         // centred on it.
-        float cx = 248 + 644 / 2f;      // axe de la page, partagé entre les éléments
+        float cx = X0 + CW / 2f;      // axe de la page, partagé entre les éléments
 
         // Page À propos : le logo au-dessus du nom du programme.
         if (logoImg != null)
@@ -332,9 +332,9 @@ internal partial class MainForm : Form
         }
 
         Str(g, "RedM Clean", FH(22), Theme.Text,
-            new RectangleF(248, 242, 644, 36), StringAlignment.Center, StringAlignment.Near);
+            new RectangleF(X0, 242, CW, 36), StringAlignment.Center, StringAlignment.Near);
         Str(g, "Version " + Assembly.GetExecutingAssembly().GetName().Version.ToString(3),
-            FB(9.5f), Theme.Muted, new RectangleF(248, 278, 644, 20), StringAlignment.Center, StringAlignment.Near);
+            FB(9.5f), Theme.Muted, new RectangleF(X0, 278, CW, 20), StringAlignment.Center, StringAlignment.Near);
 
         // Ligne de crédit suivie de l'emblème de la communauté, centrées ensemble.
         string bellevioIntro = "Créé par Noa pour Cercle Azur";
@@ -352,9 +352,9 @@ internal partial class MainForm : Form
             g.DrawImage(bellevioImg, bellevioX + introW + 12, 312, 44, 44);
         }
         Str(g, "Vide le cache de RedM en un clic, sans toucher à " + protectedName + ".",
-            FB(9.5f), Theme.Muted, new RectangleF(248, 372, 644, 20), StringAlignment.Center, StringAlignment.Near);
+            FB(9.5f), Theme.Muted, new RectangleF(X0, 372, CW, 20), StringAlignment.Center, StringAlignment.Near);
         Str(g, "Aucun lien avec Rockstar Games ni Cfx.re.", FB(8.5f), Theme.Muted,
-            new RectangleF(248, 504, 644, 18), StringAlignment.Center, StringAlignment.Near);
+            new RectangleF(X0, 504, CW, 18), StringAlignment.Center, StringAlignment.Near);
     }
 
     protected override void OnInvalidated(InvalidateEventArgs e)
