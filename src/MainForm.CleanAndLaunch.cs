@@ -260,10 +260,12 @@ internal partial class MainForm : Form
         }
         bool ok;
         string msg = LaunchCore(addr, allowRunning, out ok);
-        // The "déjà" text is the only refusal that gets the warning colour. Other failures are
-        // shown as errors.
-        SetStatus(msg, ok ? Theme.Green : (msg.Contains("déjà") ? Theme.Warn : Theme.Bad));
+        SetStatus(msg, LaunchColor(ok, msg));
     }
+
+    // The "déjà" text is the only refusal that gets the warning colour. Other failures are shown
+    // as errors.
+    private static Color LaunchColor(bool ok, string msg) { return ok ? Theme.Green : (msg.Contains("déjà") ? Theme.Warn : Theme.Bad); }
 
     // Rejoint un serveur : nettoyage préalable si l'option est activée, même si
     // RedM est déjà ouvert (dans ce cas il est fermé avant, demande de confirmation)
@@ -310,7 +312,7 @@ internal partial class MainForm : Form
         // Only fixes marked Default are offered, and the launch step is always added last.
         var fixes = BuildFixes().Where(x => x.Default).ToList();
         string addr = fav.Addr;
-        var launch = new FixAction { Title = "Lancer RedM et rejoindre " + fav.Name, Detail = "RedM démarre et se connecte directement à " + fav.Addr + ".", Default = true, Run = () => { bool ok; string r = LaunchCore(addr, false, out ok); SetStatus(r, ok ? Theme.Green : (r.Contains("déjà") ? Theme.Warn : Theme.Bad)); return r; } };
+        var launch = new FixAction { Title = "Lancer RedM et rejoindre " + fav.Name, Detail = "RedM démarre et se connecte directement à " + fav.Addr + ".", Default = true, Run = () => { bool ok; string r = LaunchCore(addr, false, out ok); SetStatus(r, LaunchColor(ok, r)); return r; } };
         fixes.Add(launch);
         // With no fix besides the launch, the game starts without showing a dialog.
         if (fixes.Count == 1)

@@ -167,12 +167,13 @@ internal partial class MainForm : Form
 
         //signature et numero de version, en bas de la colonne
         using (Pen p = new Pen(Theme.Border)) g.DrawLine(p, 16, Height - 122, SW - 16, Height - 122);
-        Str(g, "Créé par Sam pour BELLEVIO", FB(9), Theme.Muted, new RectangleF(20, Height - 112, 190, 20));
+        string signature = "Créé par Sam pour BELLEVIO";
+        Str(g, signature, FB(9), Theme.Muted, new RectangleF(20, Height - 112, 190, 20));
         if (bellevioImg != null)
         {
-            // The logo sits 14 px after the measured width of the same signature string, as drawn
-            // in the current language, so the two literals have to stay identical.
-            float lw = g.MeasureString(L.T("Créé par Sam pour BELLEVIO"), FB(9), 300, StringFormat.GenericTypographic).Width;
+            // The logo sits 14 px after the measured width of the signature, as drawn in the
+            // current language.
+            float lw = g.MeasureString(L.T(signature), FB(9), 300, StringFormat.GenericTypographic).Width;
             g.InterpolationMode = InterpolationMode.HighQualityBicubic;
             g.DrawImage(bellevioImg, 20 + lw + 14, Height - 115, 24, 24);
         }
